@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+
+/// <summary>
+/// Aggregates timing, size and packet counts over a group of capture files.
+/// </summary>
+public sealed class CaptureSet : CaptureSetBase, IDisposable
+{
+	private ICollection<CaptureFile2> captures;
+
+	private IFrameFilter settings;
+	private int count;
+	private int limit;
+
+	public CaptureSet(ICollection<CaptureFile2> captures, IFrameFilter settings)
+	{
+		this.captures = captures;
+		this.settings = settings;
+	}
+
+	public ICollection<CaptureFile2> GetCaptures()
+	{
+		return captures;
+	}
+
+	public DateTime EarliestStart()
+	{
+		DateTime dateTime = DateTime.MaxValue;
+		foreach (CaptureFile2 capture in captures)
+		{
+			// Captures whose start is DateTime.MinValue are treated as unknown; if every capture
+			// is unknown or the set is empty, DateTime.MaxValue is returned.
+			if (capture.GetTimeStart() < dateTime && capture.GetTimeStart() > DateTime.MinValue)
+			{
+				dateTime = capture.GetTimeStart();
+			}
+		}
+		return dateTime;
+	}
+
+	public DateTime LatestEnd()
+	{
+		DateTime dateTime = DateTime.MinValue;
+		foreach (CaptureFile2 capture in captures)
+		{
+			// Mirror of EarliestStart: an empty or all-unknown set returns DateTime.MinValue, so
+			// the two may come back inverted.
+			if (capture.GetTimeEnd() > dateTime && capture.GetTimeEnd() < DateTime.MaxValue)
+			{
+				dateTime = capture.GetTimeEnd();
+			}
+		}
+		return dateTime;
+	}
+
+	public int Count
+	{
+		get
+		{
+			return count;
+		}
+	}
+
+	public int Limit
+	{
+		get
+		{
+			return limit;
+		}
+	}
+
+	public long TotalSize()
+	{
+		long num = 0L;
+		foreach (CaptureFile2 capture in captures)
+		{
+			num += capture.GetFileInfo().Length;
+		}
+		return num;
+	}
+
+	public long TotalPacketCount()
+	{
+		long num = 0L;
+		foreach (CaptureFile2 capture in captures)
+		{
+			num += capture.GetTotalLength();
+		}
+		return num;
+	}
+
+	/// <summary>
+	/// Returns DateTime.MaxValue and a null pipeline when no other pipeline has a packet; note
+	/// DequeueNextPacket removes the packet it inspects.
+	/// </summary>
+	private KeyValuePair<DateTime, PacketPipeline> FindEarliestOther(ICollection<PacketPipeline> pipelines, PacketPipeline currentPipeline)
+	{
+		DateTime maxValue = DateTime.MaxValue;
+		PacketPipeline value = null;
+		foreach (PacketPipeline pipeline in pipelines)
+		{
+			if (pipeline != currentPipeline)
+			{
+				CapturedPacket current = pipeline.DequeueNextPacket();
+				if (current != null)
+				{
+					DateTime maxValue2 = current.GetFrame().GetPacket().GetTimestamp();
+					if (maxValue2 < maxValue)
+					{
+						maxValue = maxValue2;
+						value = pipeline;
+					}
+				}
+			}
+		}
+		return new KeyValuePair<DateTime, PacketPipeline>(maxValue, value);
+	}
+
+	public void Dispose()
+	{
+	}
+}
