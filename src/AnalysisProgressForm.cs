@@ -68,25 +68,25 @@ public sealed class AnalysisProgressForm : Form
 		{
 			foreach (ConnectionFlow conDat in connectionAggregator.aggregate(capLoad.SortedBulkerator))
 			{
-				datagramsCount += conDat.getDatagramCount();
-				if (conDat.getByteCount() > 0 || forceUnprocessed)
+				datagramsCount += conDat.GetTotalBytes();
+				if (conDat.GetByteCount() > 0 || forceUnprocessed)
 				{
-					if (!dict.ContainsKey(conDat.getKey()))
+					if (!dict.ContainsKey(conDat.GetEndpoints()))
 					{
-						dict.Add(conDat.getKey(), conDat);
+						dict.Add(conDat.GetEndpoints(), conDat);
 						conData.Add(conDat);
 					}
 					else
 					{
-						ConnectionFlow existing = dict[conDat.getKey()];
-						DateTime end = existing.getEndTime();
-						if (end.AddMinutes(10.0) < conDat.getEndTime())
+						ConnectionFlow existing = dict[conDat.GetEndpoints()];
+						DateTime end = existing.GetLastSeen();
+						if (end.AddMinutes(10.0) < conDat.GetLastSeen())
 						{
-							dict[conDat.getKey()] = conDat;  // follow up communication on same ports/protocol 10 minutes later is considered a new seperate connection
+							dict[conDat.GetEndpoints()] = conDat;  // follow up communication on same ports/protocol 10 minutes later is considered a new seperate connection
 							conData.Add(conDat);
 						}
 						else
-							existing.combine(conDat);
+							existing.MergeFrom(conDat);
 					}
 				}
 

@@ -197,83 +197,29 @@ internal sealed class BinaryHelpers
     /// <param name="keepReading">the reading goes on while this returns true</param>
     public static IEnumerable<CapturedPacket> EnumeratePackets(IList<PacketPipeline> pipelines, int maxLength, Func<bool> keepReading)
     {
-        // The queue holds one reader per pipeline: the first reader of each, with readers beyond
-        // the first never queued.
-        using (PriorityQueue<CaptureFile2> queue = new PriorityQueue<CaptureFile2>(pipelines.Count))
+        // The queue holds the pipelines that may still have packets.
+        using (PriorityQueue<PacketPipeline> queue = new PriorityQueue<PacketPipeline>(pipelines.Count))
         {
             foreach (var pipeline in pipelines)
             {
-                try
-                {
-                    var readers = pipeline.xu().Values.GetEnumerator();
-                    if (readers.MoveNext())
-                    {
-                        queue.Enqueue(readers.Current);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    // A pipeline that fails is logged and left out, and the remaining pipelines
-                    // are still read.
-                    Trace.TraceError("Error reading the stream " + pipeline.ToString() + ": " + ex.ToString());
-                }
+                queue.Enqueue(pipeline);
             }
 
             // A null keepReading means read until every reader is finished.
             while (queue.Count > 0 && (keepReading == null || keepReading()))
             {
-                CaptureFile2 reader = null;
+                PacketPipeline reader = null;
                 CapturedPacket merged = null;
 
                 try
                 {
                     reader = queue.Dequeue();
-                    if (reader != null)
+                    var first = reader.ReadNextInOrder();
+                    // A finished pipeline is not queued again.
+                    if (first != null)
                     {
-
-                        var first = reader.xv();
-                        // Oversize packets start a chunk capped at maxLength, and anything after
-                        // it is handed back to the reader.
-                        if (first.afa() > maxLength)
-                        {
-                            merged = new CapturedPacket(first.aew(), first.aew().xo(), first.afb(), first.lj(), maxLength);
-                            while (merged.afa() < maxLength)
-                            {
-                                var next = reader.xv();
-                                // The test adds next's length to first's length rather than
-                                // merged's, so the check does not grow as packets are added to
-                                // merged.
-                                if (first.afa() + next.afa() > maxLength)
-                                {
-                                    // Pushes the leftover part of next back with xz, so it is read
-                                    // again before the following packet.
-                                    reader.xz(new CapturedPacket(next.aew(), next.aew().xo(), next.afb(), (next.lj() + maxLength - (first.afa() + next.afa())), first.afb(), first.agb(), first.xx()));
-                                    break;
-                                }
-                                else
-                                {
-                                    merged = new CapturedPacket(merged.aew(), first.aew().xo(), first.afb(), first.lj(), merged.afa() + next.afa());
-                                }
-                            }
-                        }
-                        else
-                        {
-                            merged = new CapturedPacket(first.aew(), first.aew().xo(), first.afb(), first.lj(), first.afa());
-                            // Keeps merging small packets while the reader reports more data.
-                            while (merged.afa() < maxLength && reader.xw())
-                            {
-                                var next = reader.xv();
-                                if (first.afa() + next.afa() > maxLength)
-                                {
-                                    reader.xz(new CapturedPacket(next.aew(), next.aew().xo(), next.afb(), (next.lj() + maxLength - (first.afa() + next.afa())), first.afb(), first.agb(), first.xx()));
-                                    break;
-                                }
-                                else
-                                {
-                                    merged = new CapturedPacket(merged.aew(), first.aew().xo(), first.afb(), first.lj(), merged.afa() + next.afa());
-                                }
-                            }
-                        }
+                        // One chunk per packet, its payload cut to maxLength.
+                        merged = first.GetPayloadLength() > maxLength ? first.CutPayload(maxLength) : first;
 
                         // Puts the reader back in the queue after every chunk, so readers take
                         // turns according to the queue's ordering.

@@ -164,7 +164,7 @@ internal sealed partial class CaptureFile : CaptureFile2
 		{
 			throw new InvalidDataException("Packet block refers to an unknown interface: " + packetBlock.GetInterfaceId());
 		}
-		Packet packet = new Packet(section.GetInterfaces()[(int)packetBlock.GetInterfaceId()], packetBlock.GetBlockOffset(), index, packetBlock.GetCapturedLength(), packetBlock.GetOriginalLength(), packetBlock.GetOriginalLength());
+		Packet packet = new Packet(section.GetInterfaces()[(int)packetBlock.GetInterfaceId()], packetBlock.GetBlockOffset(), index, packetBlock.GetTimestamp(), packetBlock.GetCapturedLength(), packetBlock.GetOriginalLength());
 		return new Frame2(this, packet, packetBlock.GetPacketData(), packetBlock.GetTimestamp());
 	}
 
@@ -216,6 +216,28 @@ internal sealed partial class CaptureFile : CaptureFile2
 		{
 			return ((this.blockOffset == other.blockOffset) && (this.blockLength == other.blockLength) && (this.blockType == other.blockType));
 		}
+
+		internal byte[] GetBlockData()
+		{
+			return blockData;
+		}
+
+		internal long GetBlockOffset()
+		{
+			return blockOffset;
+		}
+
+		internal bool IsBigEndian()
+		{
+			return isBigEndian;
+		}
+
+		internal enum PcapNgBlockType : uint
+		{
+			InterfaceDescription = 1,
+			EnhancedPacket = 6,
+			SectionHeader = 0x0A0D0D0A
+		}
 	}
 
 	internal sealed partial class PacketBlock : RecordBlock
@@ -251,6 +273,40 @@ internal sealed partial class CaptureFile : CaptureFile2
 			Array.Copy(GetBlockData(), 20, packetData, 0, packetData.Length);
 		}
 
+		internal uint GetInterfaceId()
+		{
+			return interfaceId;
+		}
+
+		internal uint GetCapturedLength()
+		{
+			return capturedLength;
+		}
+
+		internal uint GetOriginalLength()
+		{
+			return originalLength;
+		}
+
+		internal byte[] GetPacketData()
+		{
+			return packetData;
+		}
+
+		internal DateTime GetTimestamp()
+		{
+			return timestamp;
+		}
+
+		/// <summary>
+		/// The two halves form the microseconds since 1970 (the default time resolution).
+		/// </summary>
+		private static DateTime ComputeTimestamp(uint high, uint low)
+		{
+			long microseconds = (long)(((ulong)high << 32) | low);
+			return BinaryHelpers.UnixEpoch.AddTicks(microseconds * 10L);
+		}
+
 		private static readonly byte[] EndMarkerLittleEndian = new byte[] { 6, 0, 0, 0 };
 		private static readonly byte[] EndMarkerBigEndian = new byte[] { 0, 0, 0, 6 };
 	}
@@ -261,10 +317,49 @@ internal sealed partial class CaptureFile : CaptureFile2
 		private bool isInitialized;
 		private long offset;
 		private CaptureFile2 capture;
+		private bool bigEndian;
 
 		internal Section()
 		{
 			interfaces = new List<InterfaceEntry>();
+		}
+
+		internal bool IsBigEndian()
+		{
+			return bigEndian;
+		}
+
+		internal void SetBigEndian(bool bigEndian)
+		{
+			this.bigEndian = bigEndian;
+		}
+
+		/// <summary>
+		/// The section's interfaces; a packet block's interface id indexes this list.
+		/// </summary>
+		internal List<InterfaceEntry> GetInterfaces()
+		{
+			return interfaces;
+		}
+
+		internal long GetOffset()
+		{
+			return offset;
+		}
+
+		internal void SetOffset(long offset)
+		{
+			this.offset = offset;
+		}
+
+		internal CaptureFile2 GetCapture()
+		{
+			return capture;
+		}
+
+		internal void SetCapture(CaptureFile2 capture)
+		{
+			this.capture = capture;
 		}
 
 		public bool Equals(Section other)
@@ -300,6 +395,11 @@ internal sealed partial class CaptureFile : CaptureFile2
 		public bool Equals(InterfaceBlock other)
 		{
 			return base.Equals(other) && (this.linkType == other.linkType) && (this.snapLength == other.snapLength);
+		}
+
+		internal ushort GetLinkType()
+		{
+			return linkType;
 		}
 	}
 
@@ -369,6 +469,34 @@ internal sealed partial class CaptureFile : CaptureFile2
 			this.interfaceBlock = interfaceBlock;
 			SetOptions(new List<string>());
 			SetDataLinkType((PcapFrame.DataLinkTypeEnum)interfaceBlock.GetLinkType());
+		}
+
+		internal void SetOptions(IList<string> options)
+		{
+			this.options = options;
+		}
+
+		internal void SetDataLinkType(PcapFrame.DataLinkTypeEnum dataLinkType)
+		{
+			this.dataLinkType = dataLinkType;
+		}
+
+		public PcapFrame.DataLinkTypeEnum DataLinkType
+		{
+			get { return dataLinkType; }
+		}
+
+		/// <summary>
+		/// Interface blocks are read without their options, so times are in microseconds.
+		/// </summary>
+		public bool UsesNanoseconds
+		{
+			get { return false; }
+		}
+
+		public CaptureFile2 GetCaptureFile()
+		{
+			return section.GetCapture();
 		}
 
 		public bool Equals(InterfaceEntry other)

@@ -36,8 +36,7 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 					Frame2 frame = null;
 					try
 					{
-						// The number is taken before reading, so a failed read still uses one up.
-						frame = this.ReadFrame(stream, ++frameNumber);
+						frame = this.ReadFrame(stream, frameNumber + 1);
 					}
 					catch (IndexOutOfRangeException)
 					{
@@ -61,6 +60,8 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 					}
 					if (frame != null)
 					{
+						// Only frames that were read take a number, so the numbers have no gaps.
+						frameNumber++;
 						yield return frame;
 					}
 				}

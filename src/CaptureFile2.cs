@@ -20,6 +20,10 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 	private DateTime timeEnd;
 
 	public abstract int GetStartOffset();
+	/// <summary>
+	/// The header of the file's first record.
+	/// </summary>
+	public abstract Packet GetFirstPacket();
 	protected abstract Frame2 ReadFrame(FileStream stream, int length);
 	protected abstract long GetNextOffset(FileStream stream, long offset);
 
@@ -34,6 +38,21 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 		this.SetTimeStart(DateTime.MinValue);
 		this.SetTimeEnd(DateTime.MinValue);
 		this.ranges = new SortedList<long, long>();
+	}
+
+	public virtual bool IsPcapNg
+	{
+		get { return false; }
+	}
+
+	public virtual bool IsCompressed
+	{
+		get { return false; }
+	}
+
+	public virtual IEnumerable<IFrameSource> FrameSources
+	{
+		get { return new IFrameSource[0]; }
 	}
 
 	/// <summary>
@@ -194,14 +213,14 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 			var extra = new SortedSet<string>();
 			foreach (ConnectionFlow con in flows)
 			{
-				foreach (CaptureFile2 file in con.GetFileStats().Keys)
+				foreach (CaptureFile2 file in con.GetSegments().Keys)
 				{
 					if (!extra.Contains(file.GetFileInfo().Name))
 					{
 						extra.Add(file.GetFileInfo().Name);
 					}
 				}
-				count ^= con.getKey().GetHashCode();
+				count ^= con.GetEndpoints().GetHashCode();
 			}
 			string fileExtraPart = BinaryHelpers.CommonPrefix(extra);
 			string[] trailingParts = new string[]
@@ -247,12 +266,12 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 
 		foreach (ConnectionFlow connection in flows)
 		{
-			measurePacketFilter.AddItem(connection.getKey());
-			foreach (CaptureFile2 file in connection.GetFileStats().Keys)
+			measurePacketFilter.AddItem(connection.GetEndpoints());
+			foreach (CaptureFile2 file in connection.GetSegments().Keys)
 			{
-				ConnectionFlow.FlowFileStats extracted = connection.GetFileStats()[file];
+				ConnectionFlow.FlowFileStats extracted = connection.GetSegments()[file];
 
-				foreach (IFrameSource frame in extracted.Frames())
+				foreach (IFrameSource frame in extracted.GetFrameSources())
 				{
 					if (!dataLinkTypes.Contains(frame.DataLinkType))
 					{
@@ -260,11 +279,11 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 					}
 					if (frame.UsesNanoseconds)
 					{
-						nanosecondCount += connection.getDatagramCount() / extracted.Frames().Count;
+						nanosecondCount += connection.GetTotalBytes() / extracted.GetFrameSources().Count;
 					}
 					else
 					{
-						microsecondCount += connection.getDatagramCount() / extracted.Frames().Count;
+						microsecondCount += connection.GetTotalBytes() / extracted.GetFrameSources().Count;
 					}
 				}
 
@@ -278,8 +297,8 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 				{
 					tcpDict = fileMapping[file];
 				}
-				long start = extracted.FirstFrame().ByteOffset();
-				long end = extracted.LastFrame().ByteOffset();
+				long start = extracted.GetFirstPacket().ByteOffset();
+				long end = extracted.GetLastPacket().ByteOffset();
 				if (tcpDict.ContainsKey(start))
 				{
 					if (tcpDict[start] < end)
@@ -321,7 +340,8 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 
 			foreach (CapturedPacket packet in BinaryHelpers.EnumeratePackets(loadMappers, 1024, null))
 			{
-				fw.WriteFrame(packet.GetFrame().ToByteArray(useNanoseconds, fw.OutputIsPcapNg, DltToIndex[packet.GetFrame().Decode().GetSource().DataLinkType]), packet.GetFrame().GetTimestamp(), useNanoseconds);
+				// Record headers are built little-endian, the order the writers are opened in.
+				fw.WriteFrame(packet.GetFrame().ToByteArray(useNanoseconds, fw.OutputIsPcapNg, DltToIndex[packet.GetPacket().GetSource().DataLinkType]), packet.GetFrame().GetData(), true);
 			}
 		}
 		finally
@@ -338,7 +358,7 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 		{
 			return new PcapFileHandler.PcapFileWriter(outFile, listOfDLTs.ElementAt(0), FileMode.Create, bufSize, useNanoseconds);
 		}
-		return new PcapNgWriter(ref outFile, FileMode.Create, bufSize, useNanoseconds, listOfDLTs);
+		return new PcapNgWriter(ref outFile, FileMode.Create, bufSize, true, listOfDLTs);
 	}
 
 	public static byte[] ReadBytes(FileStream inStream, int countBytes)

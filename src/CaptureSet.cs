@@ -61,6 +61,43 @@ public sealed class CaptureSet : CaptureSetBase, IDisposable
 		}
 	}
 
+	public int GetCount()
+	{
+		return count;
+	}
+
+	/// <summary>
+	/// The packets of all captures, each capture read through its own pipeline with this set's
+	/// filter, the earliest timestamp first.
+	/// </summary>
+	public IEnumerable<CapturedPacket> SortedBulkerator
+	{
+		get
+		{
+			var pipelines = new List<PacketPipeline>();
+			foreach (CaptureFile2 capture in captures)
+			{
+				pipelines.Add(new PacketPipeline(capture, settings));
+			}
+			try
+			{
+				PacketPipeline earliest;
+				while ((earliest = FindEarliestOther(pipelines, null).Value) != null)
+				{
+					count++;
+					yield return earliest.ReadNextInOrder();
+				}
+			}
+			finally
+			{
+				foreach (PacketPipeline pipeline in pipelines)
+				{
+					pipeline.Dispose();
+				}
+			}
+		}
+	}
+
 	public int Limit
 	{
 		get

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Threading;
 
 public sealed partial class ConnectionFlow
@@ -25,6 +26,62 @@ public sealed partial class ConnectionFlow
 				this.SetCaptureFile(file);
 				this.SetFrameSources(new HashSet<IFrameSource>());
 			}
+			public void SetCaptureFile(CaptureFile2 file)
+			{
+				this.captureFile = file;
+			}
+			public void SetFrameSources(HashSet<IFrameSource> sources)
+			{
+				this.frameSources = sources;
+			}
+			public HashSet<IFrameSource> GetFrameSources()
+			{
+				return this.frameSources;
+			}
+			/// <summary>
+			/// The flow's first packet in this file, by file position.
+			/// </summary>
+			public Packet GetFirstPacket()
+			{
+				return this.firstPacket;
+			}
+			public Packet GetLastPacket()
+			{
+				return this.lastPacket;
+			}
+			/// <summary>
+			/// The number of the flow's packets in this file.
+			/// </summary>
+			public int GetByteCount()
+			{
+				return this.byteCount;
+			}
+			/// <summary>
+			/// Packets come in file order, so the first one added stays first and the latest is last.
+			/// </summary>
+			public void AddPacket(Packet packet)
+			{
+				if (this.firstPacket == null)
+				{
+					this.firstPacket = packet;
+				}
+				this.lastPacket = packet;
+				this.frameSources.Add(packet.GetSource());
+				this.byteCount++;
+			}
+			public void Merge(FlowFileStats other)
+			{
+				if (other.firstPacket.ByteOffset() < this.firstPacket.ByteOffset())
+				{
+					this.firstPacket = other.firstPacket;
+				}
+				if (other.lastPacket.ByteOffset() > this.lastPacket.ByteOffset())
+				{
+					this.lastPacket = other.lastPacket;
+				}
+				this.frameSources.UnionWith(other.frameSources);
+				this.byteCount += other.byteCount;
+			}
 		}
 		/// <summary>
 		/// A flow starts in NONE; UDP flows go straight to ESTABLISHED on their first packet.
@@ -43,6 +100,8 @@ public sealed partial class ConnectionFlow
 		/// </summary>
 		private SortedList<CaptureFile2, ConnectionFlow.FlowFileStats> segments;
 		private IPEndPoint sourceEndpoint;
+		private PhysicalAddress sourceMac;
+		private PhysicalAddress destinationMac;
 		private ConnectionFlow.FlowState flowState;
 		private ProtocolBase handler;
 		/// <summary>
@@ -163,6 +222,17 @@ public sealed partial class ConnectionFlow
 		{
 			return this.sourceEndpoint;
 		}
+		/// <summary>
+		/// The Ethernet addresses of the flow's first packet; empty on other links.
+		/// </summary>
+		public PhysicalAddress GetSourceMac()
+		{
+			return this.sourceMac;
+		}
+		public PhysicalAddress GetDestinationMac()
+		{
+			return this.destinationMac;
+		}
 		public ProtocolBase GetHandler()
 		{
 			return this.handler;
@@ -180,6 +250,8 @@ public sealed partial class ConnectionFlow
 				// The first packet's sender stays the source, and ToString uses it to orient the
 				// flow.
 				this.sourceEndpoint = packet.GetSourceEndpoint();
+				this.sourceMac = packet.GetSourceMac();
+				this.destinationMac = packet.GetDestinationMac();
 			}
 			if (packet.GetTcpPacket() != null)
 			{
@@ -189,14 +261,14 @@ public sealed partial class ConnectionFlow
 			{
                 // Swapped before HandlePacket, so the scorer sees the first packet that carries
                 // payload.
-                ProtocolScorer scorer = new ProtocolScorer(this, 20, this.handler.GetAttributeMeters(), this.handler.GetProtocolModels(), this.attributeMeterSlots);
+                ProtocolScorer scorer = new ProtocolScorer(this, 20, this.handler.Meters, this.handler.Models, this.attributeMeterSlots);
                 this.handler = scorer;
 			}
-			if (!this.segments.ContainsKey(packet.GetParsedFrame().GetPacket().GetFrame().GetCaptureFile()))
+			if (!this.segments.ContainsKey(packet.GetFrame().GetCaptureFile()))
 			{
-				this.segments.Add(packet.GetParsedFrame().GetPacket().GetFrame().GetCaptureFile(), new ConnectionFlow.FlowFileStats(packet.GetParsedFrame().GetPacket().GetFrame().GetCaptureFile()));
+				this.segments.Add(packet.GetFrame().GetCaptureFile(), new ConnectionFlow.FlowFileStats(packet.GetFrame().GetCaptureFile()));
 			}
-			this.segments[packet.GetParsedFrame().GetPacket().GetFrame().GetCaptureFile()].AddPacket(packet.GetParsedFrame().GetPacket());
+			this.segments[packet.GetFrame().GetCaptureFile()].AddPacket(packet.GetPacket());
 			this.byteCount += packet.GetPayloadLength();
 			if (this.connection.GetProtocol() == Connection.TransportProtocol.UDP)
 			{
@@ -290,7 +362,7 @@ public sealed partial class ConnectionFlow
 		{
 			// Finishes the old handler first; the fresh descriptor gets only the protocol models.
 			this.handler.Finish();
-            ProtocolDescriptor descriptor = new ProtocolDescriptor(this.handler.GetProtocolModels());
+            ProtocolDescriptor descriptor = new ProtocolDescriptor(this.handler.Models);
             this.handler = descriptor;
 		}
 	}

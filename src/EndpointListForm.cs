@@ -224,15 +224,15 @@ public sealed class EndpointListForm : Form
 				connection = connection2;
 				list.Add(connection2);
 			}
-			else if (iPEndPoint == null && iPEndPoint2 == null && connection != null && connection.GetTransportProtocol() == Connection.TransportProtocol.None)
+			else if (iPEndPoint == null && iPEndPoint2 == null && connection != null && connection.GetProtocol() == Connection.TransportProtocol.None)
 			{
 				if (regexTcp.IsMatch(text))
 				{
-					connection.SetTransportProtocol(Connection.TransportProtocol.TCP);
+					connection.TrySetProtocol(Connection.TransportProtocol.TCP);
 				}
 				else if (regexUdp.IsMatch(text))
 				{
-					connection.SetTransportProtocol(Connection.TransportProtocol.UDP);
+					connection.TrySetProtocol(Connection.TransportProtocol.UDP);
 				}
 			}
 		}
@@ -257,11 +257,11 @@ public sealed class EndpointListForm : Form
 		{
 			foreach (Connection connection3 in Connections)
 			{
-				ListViewItem listViewItem2 = lvwConnections.Items.Add(connection3.GetSourceEndPoint().Address.ToString());
-				listViewItem2.SubItems.Add(connection3.GetSourceEndPoint().Port.ToString());
-				listViewItem2.SubItems.Add(connection3.GetDestinationEndPoint().Address.ToString());
-				listViewItem2.SubItems.Add(connection3.GetDestinationEndPoint().Port.ToString());
-				listViewItem2.SubItems.Add(connection3.GetTransportProtocol().ToString());
+				ListViewItem listViewItem2 = lvwConnections.Items.Add(connection3.GetLowerEndpoint().Address.ToString());
+				listViewItem2.SubItems.Add(connection3.GetLowerEndpoint().Port.ToString());
+				listViewItem2.SubItems.Add(connection3.GetUpperEndpoint().Address.ToString());
+				listViewItem2.SubItems.Add(connection3.GetUpperEndpoint().Port.ToString());
+				listViewItem2.SubItems.Add(connection3.GetProtocol().ToString());
 			}
 		}
 		Cursor = Cursors.Default;

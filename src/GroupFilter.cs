@@ -23,7 +23,7 @@ public sealed class GroupFilter : IFrameFilter
 		return group;
 	}
 
-	public bool Matches(Connection connection)
+	public bool MatchesEndpoint(Connection connection)
 	{
 		if (connection == null)
 		{

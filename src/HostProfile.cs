@@ -291,19 +291,19 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
                 UInt16? portAccessed = null;
                 // The port counts only when this host is the endpoint that owns a known listening
                 // port. Conversations where it is only the client are skipped.
-                if (cc.GetConversationEndpointPair().GetEp1().Address.Equals(this.ipaddr)
-                    && portsListenedTo.Contains((UInt16)cc.GetConversationEndpointPair().GetEp1().Port)) {
-                    portAccessed = (UInt16)cc.GetConversationEndpointPair().GetEp1().Port;
-                } else if (cc.GetConversationEndpointPair().GetEp2().Address.Equals(this.ipaddr)
-                    && portsListenedTo.Contains((UInt16)cc.GetConversationEndpointPair().GetEp2().Port)) {
-                    portAccessed = (UInt16)cc.GetConversationEndpointPair().GetEp2().Port;
+                if (cc.GetEndpoints().GetLowerEndpoint().Address.Equals(this.ipaddr)
+                    && portsListenedTo.Contains((UInt16)cc.GetEndpoints().GetLowerEndpoint().Port)) {
+                    portAccessed = (UInt16)cc.GetEndpoints().GetLowerEndpoint().Port;
+                } else if (cc.GetEndpoints().GetUpperEndpoint().Address.Equals(this.ipaddr)
+                    && portsListenedTo.Contains((UInt16)cc.GetEndpoints().GetUpperEndpoint().Port)) {
+                    portAccessed = (UInt16)cc.GetEndpoints().GetUpperEndpoint().Port;
                 }
 
                 if (null == portAccessed) {
                     continue;
                 }
 
-                Tuple<String, Double> oss = cc.GetFingerprint().GetDestOsInformation();
+                Tuple<String, Double> oss = cc.GetHandler().ComputeBestMatch();
                 // Fingerprints that are missing, or whose second value is at or above this
                 // threshold, are left out of the OS vote.
                 if (null == oss || oss.Item2 >= 7.6) {
@@ -368,22 +368,22 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
     /// hop-limit histogram.
     /// </summary>
     public void RecordPacket(CapturedPacket cs, ConnectionFlow cc) {
-        if (cs.GetEp1().Address.Equals(this.ipaddr)) {
-            if (cs.GetPacket().GetFrame().GetTimestamp() < this.firstPacketRxTime) {
-                this.firstPacketRxTime = cs.GetPacket().GetFrame().GetTimestamp();
+        if (cs.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
+            if (cs.GetFrame().GetTimestamp() < this.firstPacketRxTime) {
+                this.firstPacketRxTime = cs.GetFrame().GetTimestamp();
             }
 
-            if (cs.GetPacket().GetFrame().GetTimestamp() > this.lastPacketRxTime) {
-                this.lastPacketRxTime = cs.GetPacket().GetFrame().GetTimestamp();
+            if (cs.GetFrame().GetTimestamp() > this.lastPacketRxTime) {
+                this.lastPacketRxTime = cs.GetFrame().GetTimestamp();
             }
         }
 
-        // UDP server guess, made only when the flow's packet count is exactly 2, the flow's second
-        // endpoint is another host, and this host sent the packet.
-        if (cc.GetConversationEndpointPair().GetProtocol() == Connection.TransportProtocol.UDP && cc.GetNumPacketsSent() == 2 && null != cc.GetEp2()) {
-            if (!cc.GetEp2().Address.Equals(this.ipaddr)) {
-                if (cs.GetEp1().Address.Equals(this.ipaddr)) {
-                    UInt16 localPort = (UInt16)cs.GetEp1().Port;
+        // UDP server guess, made only when the flow's packet count is exactly 2, the flow's client
+        // is another host, and this host sent the packet.
+        if (cc.GetEndpoints().GetProtocol() == Connection.TransportProtocol.UDP && cc.GetTotalBytes() == 2 && null != cc.GetSourceEndpoint()) {
+            if (!cc.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
+                if (cs.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
+                    UInt16 localPort = (UInt16)cs.GetSourceEndpoint().Port;
 
                     // Seen once before as a candidate, so the port is now promoted to a listening
                     // port.
@@ -394,7 +394,7 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
                         }
 
                         this.udpServerPorts.Add(localPort);
-                    } else if (localPort < cs.GetEp2().Port) {
+                    } else if (localPort < cs.GetDestinationEndpoint().Port) {
                         if (null == this.udpServerPorts) {
                             this.udpServerPorts = new HashSet<ushort>();
                         }
@@ -415,12 +415,12 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
             }
         }
 
-        if (cs.GetNumBytes() == 0) {
+        if (cs.GetPayloadLength() == 0) {
             // Only a packet of a TCP flow that has carried no payload yet is checked as a possible
             // opening SYN.
-            if (cc.GetNumBytes() == 0 && cc.GetConversationEndpointPair().GetProtocol() == Connection.TransportProtocol.TCP) {
-                if (cs.GetEp1().Address.Equals(this.ipaddr) && cs.GetTransportPacket() is PacketParser.Packets.TcpPacket) {
-                    PacketParser.Packets.TcpPacket possibleSyn = cs.GetTransportPacket() as PacketParser.Packets.TcpPacket;
+            if (cc.GetByteCount() == 0 && cc.GetEndpoints().GetProtocol() == Connection.TransportProtocol.TCP) {
+                if (cs.GetSourceEndpoint().Address.Equals(this.ipaddr) && cs.GetTcpPacket() is PacketParser.Packets.TcpPacket) {
+                    PacketParser.Packets.TcpPacket possibleSyn = cs.GetTcpPacket() as PacketParser.Packets.TcpPacket;
                     if (possibleSyn.FlagBits.Synchronize) {
                         if (null == this.initialWindows) {
                             this.initialWindows = new Dictionary<ushort, int>();
@@ -434,7 +434,7 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
 
                         // A SYN+ACK from this host to another host marks its source port as a
                         // listening TCP port.
-                        if (possibleSyn.FlagBits.Acknowledgement && cc.GetEp2() != null && !cc.GetEp2().Address.Equals(this.ipaddr)) {
+                        if (possibleSyn.FlagBits.Acknowledgement && cc.GetSourceEndpoint() != null && !cc.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
                             if (null == this.tcpServerPorts) {
                                 this.tcpServerPorts = new HashSet<ushort>();
                             }
@@ -455,16 +455,16 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
                 this.conversations.Add(cc);
             }
 
-            if (cs.GetEp1().Address.Equals(this.ipaddr)) {
-                this.totalPacketsWritten += cs.GetNumBytes();
+            if (cs.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
+                this.totalPacketsWritten += cs.GetPayloadLength();
                 if (null == this.hopLimits) {
                     this.hopLimits = new Int64[256];
                 }
 
                 // The hop limit is a byte, so it always indexes within the 256 slots.
                 this.hopLimits[cs.GetIpPacket().HopLimit]++;
-            } else if (cs.GetEp2().Address.Equals(this.ipaddr)) {
-                this.totalIpPayloadWritten += cs.GetNumBytes();
+            } else if (cs.GetDestinationEndpoint().Address.Equals(this.ipaddr)) {
+                this.totalIpPayloadWritten += cs.GetPayloadLength();
             }
         }
     }

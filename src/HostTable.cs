@@ -24,8 +24,8 @@ internal sealed class HostTable {
     /// Every packet is recorded for both of its endpoints.
     /// </summary>
     public void AddPacket(CapturedPacket cs, ConnectionFlow cc) {
-        AddPacket(cs, cc, cs.GetConversationEndpointPair().GetEp1().Address);
-        AddPacket(cs, cc, cs.GetConversationEndpointPair().GetEp2().Address);
+        AddPacket(cs, cc, cs.GetConnection().GetLowerEndpoint().Address);
+        AddPacket(cs, cc, cs.GetConnection().GetUpperEndpoint().Address);
     }
 
     private void AddPacket(CapturedPacket cs, ConnectionFlow cc, IPAddress ip) {
@@ -41,14 +41,14 @@ internal sealed class HostTable {
             hs = hostListEphemeral[ipString];
 
             // if the packet carries payload sent from this address, move the entry to the stable list
-            if (cs.GetNumBytes() > 0 && cs.GetEp1().Address.Equals(ip)) {
+            if (cs.GetPayloadLength() > 0 && cs.GetSourceEndpoint().Address.Equals(ip)) {
                 this.hostListEphemeral.Remove(ipString);
                 this.hostList.Add(ipString, hs);
             }
         } else {
             hs = new HostProfile(ip);
 
-            if (cs.GetNumBytes() > 0 && cs.GetEp1().Address.Equals(ip)) {
+            if (cs.GetPayloadLength() > 0 && cs.GetSourceEndpoint().Address.Equals(ip)) {
                 this.hostList.Add(ipString, hs);
             } else {
                 this.hostListEphemeral.Add(ipString, hs);

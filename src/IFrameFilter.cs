@@ -5,5 +5,5 @@ public interface IFrameFilter
 	/// </summary>
 	bool MatchesEndpoint(Connection flowKey);
 
-	bool Matches();
+	bool HasGroups();
 }

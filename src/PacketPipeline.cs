@@ -57,6 +57,11 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
         get { return processedCount; }
     }
 
+    public int GetCount()
+    {
+        return processedCount;
+    }
+
     /// <summary>
     /// Waits for the processing task to finish and returns the number of packets handled in each parallel block.
     /// </summary>
@@ -87,8 +92,8 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
         {
             // SortedList.Add throws on a duplicate key, so the same frame number must not be
             // stored twice.
-            orderedPackets.Add(Item.ParsedFrame.FrameNumber, Item);
-            nextFrameNumber = Item.ParsedFrame.FrameNumber;
+            orderedPackets.Add(Item.GetParsedFrame().FrameNumber, Item);
+            nextFrameNumber = Item.GetParsedFrame().FrameNumber;
         }
     }
 
@@ -139,7 +144,7 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
                 // Packets at or below the expected number go straight out. Once 3000 are held for
                 // reordering, packets are released as they arrive so the sorted list cannot grow
                 // without bound.
-                if (rtnValue.ParsedFrame.FrameNumber <= nextFrameNumber || orderedPackets.Count >= 3000)
+                if (rtnValue.GetParsedFrame().FrameNumber <= nextFrameNumber || orderedPackets.Count >= 3000)
                 {
                     nextFrameNumber++;
                     return rtnValue;
@@ -150,10 +155,10 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
                 // out.
                 if ((filter != null) && filter.HasGroups())
                 {
-                    nextFrameNumber = rtnValue.ParsedFrame.FrameNumber + 1;
+                    nextFrameNumber = rtnValue.GetParsedFrame().FrameNumber + 1;
                     return rtnValue;
                 }
-                orderedPackets.Add(rtnValue.ParsedFrame.FrameNumber, rtnValue);
+                orderedPackets.Add(rtnValue.GetParsedFrame().FrameNumber, rtnValue);
             }
         }
 
@@ -173,6 +178,8 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
         {
             Monitor.PulseAll(readyPackets);
         }
+        // A task may only be disposed once it has ended; WaitAny does not throw for a faulted one.
+        Task.WaitAny(Task.WhenAll(producerTask, consumerTask));
         producerTask.Dispose();
         consumerTask.Dispose();
     }
@@ -238,8 +245,12 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
 
                 batchSizes.Add(items.Count);
                 // Frames in a batch are parsed concurrently, so packets reach readyPackets in no
-                // fixed order; ReadNextInOrder restores frame order.
-                Parallel.ForEach(items, ConvertFrame);
+                // fixed order; ReadNextInOrder restores frame order. With group filtering it hands
+                // packets out as they come, so such a batch is converted in order instead.
+                if ((filter != null) && filter.HasGroups())
+                    items.ForEach(ConvertFrame);
+                else
+                    Parallel.ForEach(items, ConvertFrame);
                 Interlocked.Add(ref processedCount, items.Count);
             }
         }
@@ -247,11 +258,11 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
 
     private void ConvertFrame(Frame2 basicItem)
     {
-        PacketParser.Frame parsedFrame = new PacketParser.Frame(basicItem.Content.RawData, basicItem.Timestamp,
-            PacketParser.Packets.PacketFactory.GetPacketType(basicItem.Content.Reader.DataLink), 
-            basicItem.Content.FrameNumber, false, true);
+        PacketParser.Frame parsedFrame = new PacketParser.Frame(basicItem.GetData(), basicItem.GetTimestamp(),
+            PacketParser.Packets.PacketFactory.GetPacketType(basicItem.GetPacket().GetSource().DataLinkType), 
+            basicItem.GetPacket().GetIndex(), false, true);
         CapturedPacket ourPacket = new CapturedPacket(basicItem, parsedFrame);
-        if (filter == null || filter.Matches(ourPacket.Timestamp))
+        if (filter == null || filter.MatchesEndpoint(ourPacket.GetConnection()))
         {
             lock (readyPackets)
             {
@@ -269,6 +280,31 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
         public PacketPipeline Pipeline;
         public CaptureFile2 Source;
         public SortedList<long, long> TimeIndex;
+
+        /// <summary>
+        /// Reads the frames of the time index's ranges, or of the whole file without one, into the
+        /// pipeline's pending queue, waiting while it holds parallelQueueDepth frames. Stops when
+        /// the pipeline is disposed.
+        /// </summary>
+        public void ReadSourceFrames()
+        {
+            IEnumerable<Frame2> frames = TimeIndex != null ? Source.EnumerateFrames(TimeIndex) : Source.GetFrames();
+            Queue<Frame2> pending = Pipeline.pendingFrames;
+            foreach (Frame2 frame in frames)
+            {
+                lock (pending)
+                {
+                    while (Pipeline.isRunning && pending.Count >= parallelQueueDepth)
+                        Monitor.Wait(pending, 500);
+                    if (!Pipeline.isRunning)
+                        return;
+                    pending.Enqueue(frame);
+                    // The dispatch task waits only while the queue is empty.
+                    if (pending.Count == 1)
+                        Monitor.PulseAll(pending);
+                }
+            }
+        }
     }
 
     /// <summary>

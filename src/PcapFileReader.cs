@@ -38,7 +38,7 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
         datalink = BinaryHelpers.ReadUInt32(rawHeader, 20, isBigEndian);
     }
 
-    public PcapFrame.DataLinkTypeEnum DataLink
+    public PcapFrame.DataLinkTypeEnum DataLinkType
     {
         get { return PcapFrame.GetDataLinkType(datalink); }
     }
@@ -49,10 +49,18 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
     }
 
     /// <summary>
+    /// Only files with the microsecond magic number are read.
+    /// </summary>
+    public bool UsesNanoseconds
+    {
+        get { return false; }
+    }
+
+    /// <summary>
     /// Reads the header of the first packet in the file.
     /// </summary>
     /// <returns></returns>
-    public override Packet ReadFirstPacket()
+    public override Packet GetFirstPacket()
     {
         using (FileStream packetFile = this.OpenStream(false))
         {
@@ -79,7 +87,7 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
         // The record header has already limited the captured length to maxPacketSize, so the cast
         // to int cannot overflow.
         byte[] rawData = ReadBytes(packetFile, (int)prevFrame.CapturedLength);
-        return new Frame2(this, prevFrame, rawData, rawHeader);
+        return new Frame2(this, prevFrame, rawData, prevFrame.GetTimestamp());
     }
 
     internal Packet ParseRecordHeader(FileStream packetFile, int currentPacketIndex, out byte[] rawHeader)
@@ -192,12 +200,9 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
         }
     }
 
-    public override int GetStartOffset
+    public override int GetStartOffset()
     {
-        get
-        {
-            return PcapHeaderLength;
-        }
+        return PcapHeaderLength;
     }
 
     public override bool IsCompressed

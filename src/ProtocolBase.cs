@@ -1,5 +1,9 @@
 using PacketParser;
 using PacketParser.Packets;
+using System;
+using System.Collections.Generic;
+using ProtocolIdentification;
+using ProtocolIdentification.AttributeMeters;
 
 public partial interface ProtocolBase
 {
@@ -7,4 +11,15 @@ public partial interface ProtocolBase
 	/// ConnectionFlow calls this last, after updating its own counters and state.
 	/// </summary>
 	void HandlePacket(CapturedPacket tcpPacketIn);
+
+	ICollection<IAttributeMeter> Meters { get; }
+
+	ICollection<ProtocolModel> Models { get; }
+
+	/// <summary>
+	/// The best matching protocol and its score, lower is better; null before any measurement.
+	/// </summary>
+	Tuple<string, double> ComputeBestMatch();
+
+	void Finish();
 }

@@ -37,27 +37,27 @@ internal sealed partial class ProtocolScorer : ProtocolBase
     /// the protocol models.
     /// </summary>
     /// <param name="scanTarget"></param>
-    public void Accumulate(CapturedPacket scanTarget)
+    public void HandlePacket(CapturedPacket scanTarget)
     {
         // Only packets with payload count toward the sample, and once sampleSize packets have been
         // taken later packets are ignored.
-        if ((scanTarget.PayloadLength > 0) && (loadedSize < sampleSize))
+        if ((scanTarget.GetPayloadLength() > 0) && (loadedSize < sampleSize))
         {
             AttributeFingerprintHandler.PacketDirection pktDir;
             // Without an endpoint comparer the direction cannot be decided, so meters receive
             // Unknown.
-            if (samples.EndpointComparer == null)
+            if (samples.GetEndpoints() == null)
                 pktDir = AttributeFingerprintHandler.PacketDirection.Unknown;
             else
-                pktDir = (samples.ClientEndpoint.Equals(scanTarget.SourceEndpoint, samples.EndpointComparer))
+                pktDir = (samples.GetEndpoints().Equals(samples.GetSourceEndpoint(), scanTarget.GetSourceEndpoint()))
                                 ? AttributeFingerprintHandler.PacketDirection.ClientToServer : AttributeFingerprintHandler.PacketDirection.ServerToClient;
             Dictionary<string, int[]> meterscores = new Dictionary<string, int[]>();
             foreach (IAttributeMeter meter in meters)
             {
                 // loadedSize is passed as the packet's position within the sample, counting only
                 // packets with payload.
-                int[] values = meter.GetMeasurements(scanTarget.ParsedFrame.Data, scanTarget.PayloadOffset, scanTarget.PayloadLength,
-                                                     scanTarget.ParsedFrame.Timestamp, pktDir, loadedSize).ToArray();
+                int[] values = meter.GetMeasurements(scanTarget.GetParsedFrame().Data, scanTarget.GetPayloadOffset(), scanTarget.GetPayloadLength(),
+                                                     scanTarget.GetParsedFrame().Timestamp, pktDir, loadedSize).ToArray();
                 meterscores.Add(meter.AttributeName, values);
             }
             // The accumulator is shared, so updates are serialised; measurements are taken outside
@@ -153,6 +153,14 @@ internal sealed partial class ProtocolScorer : ProtocolBase
     {
         internal int Count;
         internal double EntropySum;
+
+        /// <summary>
+        /// Entropy per measurement.
+        /// </summary>
+        internal double AverageEntropy
+        {
+            get { return EntropySum / Count; }
+        }
     }
 
     private int loadedSize;

@@ -114,29 +114,29 @@ internal sealed class TimelineBitmap
 		if (width > 0 && height > 0)
 		{
 			Bitmap bitmap = (Bitmap)bmp.Clone();
-			uint num = (uint)flow.GetConnection().GetHashCode();
+			uint num = (uint)flow.GetEndpoints().GetHashCode();
 			// The low 24 bits of the connection hash choose the RGB color and 0x88 sets alpha, so
 			// the same connection always gets the same semi-transparent color.
 			num &= 0xFFFFFFu;
 			num |= 0x88000000u;
 			Color color = Color.FromArgb((int)num);
 			int innerX;
-			if (flow.GetTStart() < ZeroTime)
+			if (flow.GetFirstSeen() < ZeroTime)
 			{
 				innerX = calculateRelativePosition(ZeroTime);
 			}
 			else
 			{
-				innerX = calculateRelativePosition(flow.GetTStart());
+				innerX = calculateRelativePosition(flow.GetFirstSeen());
 			}
 			int num2;
-			if (flow.GetTEnd() > MaxTime)
+			if (flow.GetLastSeen() > MaxTime)
 			{
 				num2 = calculateRelativePosition(MaxTime);
 			}
 			else
 			{
-				num2 = calculateRelativePosition(flow.GetTEnd());
+				num2 = calculateRelativePosition(flow.GetLastSeen());
 			}
 			// Positions before tMin are negative and would make SetPixel throw; only the upper
 			// bound is checked against width.

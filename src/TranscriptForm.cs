@@ -78,22 +78,22 @@ public sealed class TranscriptForm : Form
         // is still null, so that first call draws nothing.
         this.cmbTranscriptEncodeType.SelectedItem = TranscriptEncoding.ASCII;
         this.flow = origin;
-        this.sourceEndPoint = this.flow.agz();
+        this.sourceEndPoint = this.flow.GetSourceEndpoint();
         // Whichever side of the connection is not the flow's own endpoint becomes the destination;
         // if neither side matches, the first one is used.
-        if (this.flow.adp().agr().Equals(this.sourceEndPoint))
+        if (this.flow.GetEndpoints().GetLowerEndpoint().Equals(this.sourceEndPoint))
         {
-            this.destinationEndPoint = this.flow.adp().ade();
+            this.destinationEndPoint = this.flow.GetEndpoints().GetUpperEndpoint();
         }
         else
         {
-            this.destinationEndPoint = this.flow.adp().agr();
+            this.destinationEndPoint = this.flow.GetEndpoints().GetLowerEndpoint();
         }
         Label sourceLabel = this.lblSourceValue;
         string[] sourceParts = new string[5];
         sourceParts[0] = this.sourceEndPoint.Address.ToString();
         sourceParts[1] = ":";
-        sourceParts[2] = this.flow.adp().adc().ToString();
+        sourceParts[2] = this.flow.GetEndpoints().GetProtocol().ToString();
         sourceParts[3] = ":";
         sourceParts[4] = this.sourceEndPoint.Port.ToString();
         // Label text is address:value:port, and the middle part comes from the same call for both
@@ -103,14 +103,14 @@ public sealed class TranscriptForm : Form
         string[] destinationParts = new string[5];
         destinationParts[0] = this.destinationEndPoint.Address.ToString();
         destinationParts[1] = ":";
-        destinationParts[2] = this.flow.adp().adc().ToString();
+        destinationParts[2] = this.flow.GetEndpoints().GetProtocol().ToString();
         destinationParts[3] = ":";
         destinationParts[4] = this.destinationEndPoint.Port.ToString();
         destinationLabel.Text = string.Concat(destinationParts);
-        this.lblSourceMACValue.Text = this.flow.agx().ToString();
-        this.lblDestinationMACValue.Text = this.flow.agy().ToString();
-        this.lblStartTimeValue.Text = this.flow.agu().ToString();
-        var detail = this.flow.aha().__n02e654b5666da4d761f516de();
+        this.lblSourceMACValue.Text = this.flow.GetSourceMac().ToString();
+        this.lblDestinationMACValue.Text = this.flow.GetDestinationMac().ToString();
+        this.lblStartTimeValue.Text = this.flow.GetFirstSeen().ToString();
+        var detail = this.flow.GetHandler().ComputeBestMatch();
         // Either a null detail or a null first item leaves the label empty.
         if (detail != null && detail.Item1 != null)
         {
@@ -129,7 +129,7 @@ public sealed class TranscriptForm : Form
         {
             CaptureFile2 previous = null;
             MainForm host = main;
-            host.ga(origin, (info) =>
+            host.ExportFlowCapture(origin, (info) =>
             {
                 // Each callback writes the item from the previous call, so one line always lags
                 // behind, and the last item received is never written.
@@ -143,12 +143,19 @@ public sealed class TranscriptForm : Form
                         // text box; Invoke already runs this on the UI thread.
                         lock (this.txtPacketTranscript)
                         {
-                            this.txtPacketTranscript.AppendText(session.ago().ToString() + " " + session.agp() + " - Packet received from " + session.agx());
-                            this.txtPacketTranscript.AppendText(" and sent to " + session.agy() + " using port " + session.agu() + Environment.NewLine);
+                            this.txtPacketTranscript.AppendText(session.GetFileInfo().ToString() + " " + session.GetTotalLength() + " - Packet received from " + session.GetTimeStart());
+                            this.txtPacketTranscript.AppendText(" and sent to " + session.GetTimeEnd() + " using port " + session.GetIndex() + Environment.NewLine);
                         }
                     }, new object[] { });
                 }
-            }, host.fz(origin), true);
+            }, host.GetFlowCaptures(origin), true);
+            // The last item, the flow's own capture, goes to the drag picture instead.
+            CaptureFile2 flowCapture = previous;
+            this.Invoke((Action)delegate
+            {
+                this.picDragMe.Tag = flowCapture;
+                this.picDragMe.Image = (Image)ImageResources.GetBitmap4();
+            });
         });
     }
     #endregion
@@ -407,15 +414,15 @@ public sealed class TranscriptForm : Form
             List<PacketPipeline> pipelines = new List<PacketPipeline>();
             GroupFilter filter = new GroupFilter(false);
             SortedItemGroup<Connection> group = new SortedItemGroup<Connection>(true);
-            group.AddItem(flow.adp());
+            group.AddItem(flow.GetEndpoints());
             filter.AddGroup(group);
 
-            foreach (CaptureFile2 file in flow.agt().Keys)
+            foreach (CaptureFile2 file in flow.GetSegments().Keys)
             {
                 SortedList<long, long> range = new SortedList<long, long>();
                 // One range per capture file, keyed by the start value and holding the end value,
                 // so each pipeline reads only that slice of its file.
-                range.Add(flow.agt()[file].ahc().afe(), flow.agt()[file].adx().afe());
+                range.Add(flow.GetSegments()[file].GetFirstPacket().ByteOffset(), flow.GetSegments()[file].GetLastPacket().ByteOffset());
                 pipelines.Add(new PacketPipeline(file, filter, range));
             }
             // Clears the box first, so every change of encoding or count redraws everything from
@@ -426,16 +433,16 @@ public sealed class TranscriptForm : Form
             foreach (CapturedPacket packet in BinaryHelpers.EnumeratePackets(pipelines, 1024, null))
             {
                 // Chunks without data are skipped and do not count toward the limit.
-                if (packet.afa() > 0)
+                if (packet.GetPayloadLength() > 0)
                 {
                     StringBuilder text = new StringBuilder();
                     if (encoding == TranscriptEncoding.ASCII)
                     {
                         // Shrinks the read so that offset plus length stays inside the buffer;
                         // otherwise GetString would throw on a truncated buffer.
-                        int overflow = packet.lj() + packet.afa() - packet.aew().aev().Length;
+                        int overflow = packet.GetPayloadOffset() + packet.GetPayloadLength() - packet.GetParsedFrame().Data.Length;
                         if (overflow < 0) overflow = 0;
-                        string convert = Encoding.ASCII.GetString(packet.aew().aev(), packet.lj(), packet.afa() - overflow);
+                        string convert = Encoding.ASCII.GetString(packet.GetParsedFrame().Data, packet.GetPayloadOffset(), packet.GetPayloadLength() - overflow);
                         for (var cc = 0; cc < convert.Length; cc++)
                         {
                             char current = convert[cc];
@@ -458,11 +465,11 @@ public sealed class TranscriptForm : Form
                         // Two hex digits plus one space per byte, less the trailing space: 64
                         // bytes give 128 + 63 = 191 characters.
                         int lineWidth = (bytesPerLine << 1) + bytesPerLine - 1;
-                        for (var index = packet.lj(); index < packet.lj() + packet.afa(); index++)
+                        for (var index = packet.GetPayloadOffset(); index < packet.GetPayloadOffset() + packet.GetPayloadLength(); index++)
                         {
                             // Format "X" has no padding, so values below 16 print as a single
                             // digit and lines can hold more than 64 bytes before wrapping.
-                            text.Append(packet.aew().aev()[index].ToString("X"));
+                            text.Append(packet.GetParsedFrame().Data[index].ToString("X"));
                             if (text.Length - lineStart >= lineWidth)
                             {
                                 text.Append(Environment.NewLine);
@@ -481,7 +488,7 @@ public sealed class TranscriptForm : Form
                     this.txtPacketTranscript.Select(start, text.Length);
                     // Packets whose source matches the flow's own endpoint get the local colour,
                     // all others the remote colour.
-                    if (packet.afb().Equals(this.flow.agz()))
+                    if (packet.GetSourceEndpoint().Equals(this.flow.GetSourceEndpoint()))
                     {
                         this.txtPacketTranscript.SelectionBackColor = ColorPalette.LocalColor;
                     }
@@ -557,7 +564,7 @@ public sealed class TranscriptForm : Form
         // Searches up from the sender through its parents and falls back to picDragMe's Tag, so
         // file may still be null when passed on.
         BinaryHelpers.FindTagInControl<CaptureFile2>(sender as Control, out file, picDragMe.Tag as CaptureFile2);
-        this.mainForm.gw(file, (string)null);
+        this.mainForm.OpenCapture(file, (string)null);
     }
 
     private void DragMeMouseEnter(object sender, EventArgs e)

@@ -1,0 +1,46 @@
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+public class MainFormTests
+{
+	internal static DataTable Table(MainForm form, string gridName)
+	{
+		return (DataTable)((DataGridView)form.Controls.Find(gridName, true)[0]).DataSource;
+	}
+
+	internal static MainForm OpenWindow()
+	{
+		var form = new MainForm();
+		form.Show();
+		return form;
+	}
+
+	[Fact]
+	public void OpeningCapturesTogetherListsEachFlowAndTheServers()
+	{
+		var http = Captures.TcpSession("10.0.0.1", 50000, "10.0.0.2", 80, Captures.Text("GET / HTTP/1.1\r\n\r\n"), Captures.Text("HTTP/1.1 200 OK\r\n\r\nhi"));
+		var dns = Captures.UdpExchange("10.0.0.1", 50001, "10.0.0.3", 53, Captures.DnsQuery(false), Captures.DnsQuery(true));
+		var other = Captures.TcpSession("10.0.0.1", 50002, "10.0.0.4", 22, Captures.Text("SSH-2.0-x\r\n"));
+		string pcap = Captures.WritePcap("open-http.pcap", http);
+		string pcapng = Captures.WritePcapNg("open-dns.pcapng", dns, 1);
+		string gzip = Captures.Gzip(Captures.WritePcap("open-ssh.pcap", other, 1, 2));
+		using (MainForm form = OpenWindow())
+		{
+			Captures.Wait(form.OpenCaptures(new[] { pcap, pcapng, gzip }));
+
+			var flows = Table(form, "flowGrid").Rows.Cast<DataRow>().ToDictionary(row => ((ConnectionFlow)row["Flow"]).GetEndpoints().GetUpperEndpoint().Port);
+			Assert.Equal(new[] { 22, 53, 80 }, flows.Keys.OrderBy(port => port));
+			Assert.Equal(6, flows[80]["Packets"]);
+			Assert.Equal(39L, flows[80]["Payload bytes"]);
+			Assert.Equal(2, flows[53]["Packets"]);
+			DataTable hosts = Table(form, "hostGrid");
+			Assert.StartsWith("80", (string)hosts.Rows.Find("10.0.0.2")["TCP ports"]);
+			Assert.StartsWith("53", (string)hosts.Rows.Find("10.0.0.3")["UDP ports"]);
+			Assert.Equal("128", hosts.Rows.Find("10.0.0.2")["Hop limits"]);
+			Assert.Equal("64240", hosts.Rows.Find("10.0.0.1")["Window sizes"]);
+		}
+	}
+}
