@@ -43,4 +43,26 @@ public class MainFormTests
 			Assert.Equal("64240", hosts.Rows.Find("10.0.0.1")["Window sizes"]);
 		}
 	}
+
+	[Fact]
+	public void ACorruptRecordHeaderIsSkippedAndTheAnalysisFinishes()
+	{
+		var frames = Captures.TcpSession("10.0.0.1", 50000, "10.0.0.2", 80, Captures.Text("GET / HTTP/1.1\r\n\r\n"), Captures.Text("HTTP/1.1 200 OK\r\n\r\n"));
+		string path = Captures.WritePcap("corrupt.pcap", frames);
+		// The third record's captured and original lengths become far too large.
+		byte[] bytes = System.IO.File.ReadAllBytes(path);
+		int third = 24 + 16 + frames[0].Length + 16 + frames[1].Length;
+		for (int i = 8; i < 16; i++)
+		{
+			bytes[third + i] = 0xff;
+		}
+		System.IO.File.WriteAllBytes(path, bytes);
+		using (MainForm form = OpenWindow())
+		{
+			Captures.Wait(form.OpenCaptures(new[] { path }));
+
+			DataRow flow = Table(form, "flowGrid").Rows.Cast<DataRow>().Single();
+			Assert.Equal(frames.Count - 1, flow["Packets"]);
+		}
+	}
 }
