@@ -134,7 +134,7 @@ public sealed class EndpointListForm : Form
 			// Patterns are tried in list order and the first one that yields two endpoints wins,
 			// so more specific patterns must stay ahead of the looser ones.
 			List<Regex> list2 = new List<Regex>();
-			Regex regex = new Regex("(\\d+\\.\\d+\\.\\d+\\.\\d+):(\\d+) *(->|<->) *(\\d+\\.\\d+\\.\\d+\\.\\d+):(\\d+)");
+			Regex regex = new Regex("(?<ip1>\\d+\\.\\d+\\.\\d+\\.\\d+):(?<port1>\\d+) *(?<dir>->|<->) *(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+):(?<port2>\\d+)");
 			list2.Add(regex);
 			Regex regex2 = new Regex("(?<ip1>\\d+\\.\\d+\\.\\d+\\.\\d+) +(?<port1>\\d+) *(?<dir>->|<->) *(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+) +(?<port2>\\d+)");
 			list2.Add(regex2);

@@ -124,7 +124,8 @@ public sealed class TranscriptForm : Form
         this.txtPacketTranscript.Focus();
         this.txtPacketTranscript.Select();
         // The lookup runs on a worker task, and every change to the text box goes back to the
-        // form's thread through Invoke.
+        // form's thread through Invoke, which needs the form's handle even before it is shown.
+        this.CreateHandle();
         Task.Factory.StartNew(() =>
         {
             CaptureFile2 previous = null;
