@@ -60,7 +60,7 @@ public sealed class MainForm : Form
 		flowTable.Columns.Add("Packets", typeof(int));
 		flowTable.Columns.Add("Payload bytes", typeof(long));
 		flowTable.Columns.Add("State", typeof(string));
-		flowTable.Columns.Add("Timeline", typeof(Image));
+		flowTable.Columns.Add("Timeline", typeof(Bitmap));
 		flowGrid.DataSource = flowTable;
 
 		hostTable = new DataTable();
@@ -214,6 +214,8 @@ public sealed class MainForm : Form
 				known.FormatHopLimits(), known.FormatWindowSizes(), known.GetFirstSeen(), known.GetLastSeen(),
 				known.GetOutboundBytes(), known.GetInboundBytes() };
 		}
+		flowGrid.AutoResizeColumns();
+		hostGrid.AutoResizeColumns();
 	}
 
 	private void ShowStatus(string text)
