@@ -38,6 +38,8 @@ public sealed class MainForm : Form
 	private readonly Dictionary<string, HostProfile> hosts;
 	private readonly ICollection<ProtocolModel> protocolModels;
 	private readonly List<IAttributeMeter> meters;
+	// Captures the user saved through Export...; they stay when the temporary files are deleted.
+	private static readonly HashSet<string> exportedFiles = new HashSet<string>();
 	private readonly Dictionary<string, int> meterWeights;
 	private IFrameFilter loadFilter;
 	private int captureCount;
@@ -141,6 +143,7 @@ public sealed class MainForm : Form
 	public CaptureFile2 ExportFlows(ICollection<ConnectionFlow> flows, string path)
 	{
 		CaptureFile2 capture = CaptureFile2.MergeFlows(flows, path, null);
+		exportedFiles.Add(capture.GetFileInfo().FullName);
 		ShowStatus(capture.GetFileInfo().FullName);
 		return capture;
 	}
@@ -303,7 +306,7 @@ public sealed class MainForm : Form
 
 	private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
 	{
-		foreach (string file in CaptureFile2.TempFiles)
+		foreach (string file in CaptureFile2.TempFiles.Where(file => !exportedFiles.Contains(Path.GetFullPath(file))))
 		{
 			try
 			{

@@ -28,7 +28,9 @@ public class ExportTests
 		using (MainForm form = MainFormTests.OpenWindow())
 		{
 			written = form.ExportFlows(chosen, Captures.PathOf("export.pcap"));
+			form.Close();
 		}
+		Assert.True(written.GetFileInfo().Exists);
 		Assert.False(written.IsPcapNg);
 		List<DataRow> exported = Flows(written.GetFileInfo().FullName);
 		Assert.Equal(new[] { 53, 443 }, exported.Select(row => ((ConnectionFlow)row["Flow"]).GetEndpoints().GetUpperEndpoint().Port));
