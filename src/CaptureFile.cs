@@ -153,13 +153,22 @@ internal sealed partial class CaptureFile : CaptureFile2
 		uint blockType = ReadUInt32(fileStream, section.IsBigEndian());
 		// Non-packet blocks between packets are processed so that new sections and interfaces are
 		// noticed before the next packet.
-		while (blockType != 6u)
+		while (blockType != 6u && blockType != 2u && blockType != 3u)
 		{
 			this.ReadBlock(blockType, fileStream, ref section);
 			blockType = ReadUInt32(fileStream, section.IsBigEndian());
 		}
 
 		packetBlock = new PacketBlock(fileStream, blockType, section.IsBigEndian());
+		// The capture's time range grows with the packets read, as in the pcap reader.
+		if (GetTimeStart() == DateTime.MinValue || packetBlock.GetTimestamp() < GetTimeStart())
+		{
+			SetTimeStart(packetBlock.GetTimestamp());
+		}
+		if (packetBlock.GetTimestamp() > GetTimeEnd())
+		{
+			SetTimeEnd(packetBlock.GetTimestamp());
+		}
 		if (packetBlock.GetInterfaceId() >= (uint)section.GetInterfaces().Count)
 		{
 			throw new InvalidDataException("Packet block refers to an unknown interface: " + packetBlock.GetInterfaceId());
@@ -254,23 +263,35 @@ internal sealed partial class CaptureFile : CaptureFile2
 		internal PacketBlock(FileStream fs, uint blockType, bool isBigEndian) : base(fs, blockType, isBigEndian)
 		{
 			// 20 bytes of fixed fields precede the packet data: interface id, two timestamp
-			// halves, captured and original length.
-			if (GetBlockData().Length < 20)
+			// halves, captured and original length. A simple packet block (type 3) has only the
+			// original length: its interface is the first one and it carries no timestamp.
+			int fixedLength = blockType == 3u ? 4 : 20;
+			if (GetBlockData().Length < fixedLength)
 			{
 				throw new InvalidDataException("Packet block is too short: " + blockLength);
 			}
-			this.interfaceId = ByteConverter.ToUInt32(GetBlockData(), 0, 4, isBigEndian);
-			this.timestampHigh = ByteConverter.ToUInt32(GetBlockData(), 4, 4, isBigEndian);
-			this.timestampLow = ByteConverter.ToUInt32(GetBlockData(), 8, 4, isBigEndian);
-			this.capturedLength = ByteConverter.ToUInt32(GetBlockData(), 12, 4, isBigEndian);
-			this.originalLength = ByteConverter.ToUInt32(GetBlockData(), 16, 4, isBigEndian);
-			this.timestamp = ComputeTimestamp(timestampHigh, timestampLow);
-			if (capturedLength > (uint)(GetBlockData().Length - 20))
+			if (blockType == 3u)
+			{
+				this.originalLength = ByteConverter.ToUInt32(GetBlockData(), 0, 4, isBigEndian);
+				this.capturedLength = Math.Min(originalLength, (uint)(GetBlockData().Length - 4));
+				this.timestamp = BinaryHelpers.UnixEpoch;
+			}
+			else
+			{
+				// The obsolete packet block (type 2) has a 16-bit interface id and a drop count.
+				this.interfaceId = blockType == 2u ? ByteConverter.ToUInt16(GetBlockData(), 0, isBigEndian) : ByteConverter.ToUInt32(GetBlockData(), 0, 4, isBigEndian);
+				this.timestampHigh = ByteConverter.ToUInt32(GetBlockData(), 4, 4, isBigEndian);
+				this.timestampLow = ByteConverter.ToUInt32(GetBlockData(), 8, 4, isBigEndian);
+				this.capturedLength = ByteConverter.ToUInt32(GetBlockData(), 12, 4, isBigEndian);
+				this.originalLength = ByteConverter.ToUInt32(GetBlockData(), 16, 4, isBigEndian);
+				this.timestamp = ComputeTimestamp(timestampHigh, timestampLow);
+			}
+			if (capturedLength > (uint)(GetBlockData().Length - fixedLength))
 			{
 				throw new InvalidDataException("Captured length exceeds block length: " + capturedLength);
 			}
 			this.packetData = new byte[capturedLength];
-			Array.Copy(GetBlockData(), 20, packetData, 0, packetData.Length);
+			Array.Copy(GetBlockData(), fixedLength, packetData, 0, packetData.Length);
 		}
 
 		internal uint GetInterfaceId()

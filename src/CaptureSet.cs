@@ -127,8 +127,8 @@ public sealed class CaptureSet : CaptureSetBase, IDisposable
 	}
 
 	/// <summary>
-	/// Returns DateTime.MaxValue and a null pipeline when no other pipeline has a packet; note
-	/// DequeueNextPacket removes the packet it inspects.
+	/// Returns DateTime.MaxValue and a null pipeline when no other pipeline has a packet;
+	/// DequeueNextPacket stores the packet it inspects back, so the next read returns it again.
 	/// </summary>
 	private KeyValuePair<DateTime, PacketPipeline> FindEarliestOther(ICollection<PacketPipeline> pipelines, PacketPipeline currentPipeline)
 	{

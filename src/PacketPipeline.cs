@@ -108,6 +108,10 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
         // already parsed are still handed out before null signals the end.
         while (!consumerTask.IsCompleted || (readyPackets.Count > 0 || orderedPackets.Count > 0))
         {
+            // Once dispatch has ended, a frame missing from the held ones (filtered out) can no
+            // longer arrive, so the lowest held frame is the next one.
+            if (consumerTask.IsCompleted && readyPackets.Count == 0 && orderedPackets.Count > 0 && orderedPackets.Keys[0] > nextFrameNumber)
+                nextFrameNumber = orderedPackets.Keys[0];
             // Keys[0] is the smallest held frame number; once it is at or below nextFrameNumber
             // the expected frame can be taken from the sorted list.
             if ((orderedPackets.Count > 0) && (orderedPackets.Keys[0] <= nextFrameNumber))

@@ -138,9 +138,9 @@ internal sealed class TimelineBitmap
 			{
 				num2 = calculateRelativePosition(flow.GetLastSeen());
 			}
-			// Positions before tMin are negative and would make SetPixel throw; only the upper
-			// bound is checked against width.
-			for (int i = innerX; i <= num2 && i < width; ++i)
+			// Positions before tMin are negative, so the band starts at column 0 at the earliest;
+			// the upper bound is checked against width.
+			for (int i = Math.Max(innerX, 0); i <= num2 && i < width; ++i)
 			{
 				for (int j = 0; j < height; ++j)
 				{

@@ -113,9 +113,10 @@ internal static class Captures
 	}
 
 	/// <summary>
-	/// Writes a little-endian pcapng file with one Ethernet interface.
+	/// Writes a little-endian pcapng file with one Ethernet interface, its packets in enhanced
+	/// (6), obsolete (2) or simple (3) packet blocks.
 	/// </summary>
-	public static string WritePcapNg(string name, IList<byte[]> frames, double offsetSeconds = 0)
+	public static string WritePcapNg(string name, IList<byte[]> frames, double offsetSeconds = 0, uint blockType = 6)
 	{
 		using (var writer = new BinaryWriter(File.Create(PathOf(name))))
 		{
@@ -127,10 +128,12 @@ internal static class Captures
 			{
 				long micro = Start.AddSeconds(offsetSeconds).AddMilliseconds(10 * i).Subtract(new DateTime(1970, 1, 1)).Ticks / 10;
 				int padded = (frames[i].Length + 3) & ~3;
-				writer.Write(new uint[] { 6, (uint)(32 + padded), 0, (uint)(micro >> 32), (uint)micro, (uint)frames[i].Length, (uint)frames[i].Length }.SelectMany(BitConverter.GetBytes).ToArray());
+				uint[] fields = blockType == 3 ? new uint[] { 3, (uint)(16 + padded), (uint)frames[i].Length }
+					: new uint[] { blockType, (uint)(32 + padded), 0, (uint)(micro >> 32), (uint)micro, (uint)frames[i].Length, (uint)frames[i].Length };
+				writer.Write(fields.SelectMany(BitConverter.GetBytes).ToArray());
 				writer.Write(frames[i]);
 				writer.Write(new byte[padded - frames[i].Length]);
-				writer.Write(32 + padded);
+				writer.Write(fields[1]);
 			}
 		}
 		return PathOf(name);

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Drawing;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -63,6 +66,69 @@ public class MainFormTests
 
 			DataRow flow = Table(form, "flowGrid").Rows.Cast<DataRow>().Single();
 			Assert.Equal(frames.Count - 1, flow["Packets"]);
+		}
+	}
+
+	[Fact]
+	public void PcapNgPacketsOfEachBlockKindAreReadAndDrawnOnTheTimeline()
+	{
+		string simple = Captures.WritePcapNg("simple.pcapng", Captures.TcpSession("10.0.0.1", 50000, "10.0.0.2", 22, Captures.Text("SSH-2.0-x\r\n")), 0, 3);
+		string obsolete = Captures.WritePcapNg("obsolete.pcapng", Captures.TcpSession("10.0.0.1", 50001, "10.0.0.2", 22, Captures.Text("SSH-2.0-x\r\n")), 0, 2);
+		string enhanced = Captures.WritePcapNg("enhanced.pcapng", Captures.TcpSession("10.0.0.1", 50002, "10.0.0.2", 22, Captures.Text("SSH-2.0-x\r\n")));
+		using (MainForm form = OpenWindow())
+		{
+			Captures.Wait(form.OpenCaptures(new[] { simple, obsolete }));
+
+			Assert.Equal(new object[] { 5, 5 }, Table(form, "flowGrid").Rows.Cast<DataRow>().Select(row => row["Packets"]));
+		}
+		using (MainForm form = OpenWindow())
+		{
+			Captures.Wait(form.OpenCaptures(new[] { enhanced }));
+
+			// The capture alone spans its flow's time, so the flow's band fills the timeline; a
+			// timeline that begins after the flow has started is drawn from its first column.
+			DataRow row = Table(form, "flowGrid").Rows[0];
+			var band = (Bitmap)row["Timeline"];
+			Assert.Equal(new byte[] { 0x88, 0x88 }, new[] { band.GetPixel(0, 0).A, band.GetPixel(band.Width - 1, 0).A });
+			var flow = (ConnectionFlow)row["Flow"];
+			Assert.Equal(0x88, new TimelineBitmap(flow.GetFirstSeen().AddMilliseconds(20), flow.GetFirstSeen().AddSeconds(1), 1).DrawSession(flow).GetPixel(0, 0).A);
+		}
+	}
+
+	private sealed class PortFilter : IFrameFilter
+	{
+		public bool MatchesEndpoint(Connection flowKey)
+		{
+			return flowKey.GetUpperEndpoint().Port != 81;
+		}
+
+		public bool HasGroups()
+		{
+			return false;
+		}
+	}
+
+	[Fact]
+	public void APipelineEndsAfterTheLastFrameItsFilterKeeps()
+	{
+		var frames = Captures.TcpSession("10.0.0.1", 50000, "10.0.0.2", 80, Captures.Text("a"));
+		frames.AddRange(Captures.TcpSession("10.0.0.1", 50001, "10.0.0.2", 81, Captures.Text("b")));
+		frames.AddRange(Captures.TcpSession("10.0.0.1", 50002, "10.0.0.2", 80, Captures.Text("c")));
+		using (var pipeline = new PacketPipeline(Captures.WritePcap("filtered.pcap", frames)))
+		using (var filtered = new PacketPipeline(pipeline.Source(), new PortFilter()))
+		{
+			Task<int> read = Task.Run(() =>
+			{
+				int count = 0;
+				while (filtered.ReadNextInOrder() != null)
+				{
+					count++;
+				}
+				return count;
+			});
+
+			Assert.True(read.Wait(TimeSpan.FromSeconds(30)));
+			Assert.Equal(10, read.Result);
 		}
 	}
 }
