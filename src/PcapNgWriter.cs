@@ -30,6 +30,7 @@ internal sealed class PcapNgWriter : IFrameWriter, IDisposable {
 
         this.pathname = outputPathname;
         this.fileStream = new FileStream(outputPathname, mode, System.IO.FileAccess.Write, System.IO.FileShare.Read, bufferSize, FileOptions.SequentialScan);
+        this.isOpen = true;
 
         // write shb
         List<object> raw = new List<object>();
@@ -160,6 +161,9 @@ internal sealed class PcapNgWriter : IFrameWriter, IDisposable {
     }
 
     public void Dispose() {
-        this.Close();
+        // A writer already closed has nothing left to flush.
+        if (this.isOpen) {
+            this.Close();
+        }
     }
 }

@@ -59,4 +59,15 @@ public class ExportTests
 		Assert.Equal(new object[] { 3, 6 }, exported.Select(row => row["Packets"]));
 		Assert.Equal(new object[] { 61L, 41L }, exported.Select(row => row["Payload bytes"]));
 	}
+
+	[Fact]
+	public void APcapNgWriterIsOpenUntilClosedAndMayStillBeDisposed()
+	{
+		string path = Captures.PathOf("closed.pcap");
+		var writer = new PcapNgWriter(ref path, System.IO.FileMode.Create, 4096, true, new SortedSet<PcapFileHandler.PcapFrame.DataLinkTypeEnum> { PcapFileHandler.PcapFrame.GetDataLinkType(1) });
+		Assert.True(writer.IsOpen);
+		writer.Close();
+		Assert.False(writer.IsOpen);
+		writer.Dispose();
+	}
 }
