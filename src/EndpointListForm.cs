@@ -87,7 +87,17 @@ public sealed class EndpointListForm : Form
 
 	private void parseInput(string filePath, bool loadFileIntoText)
 	{
-		StreamReader streamReader = new StreamReader(filePath);
+		StreamReader streamReader;
+		try
+		{
+			streamReader = new StreamReader(filePath);
+		}
+		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+		{
+			// A folder or a file that cannot be read is refused with a message, as the main window does.
+			MessageBox.Show(this, ex.Message, filePath, MessageBoxButtons.OK, MessageBoxIcon.Error);
+			return;
+		}
 		try
 		{
 			parseInput(streamReader, loadFileIntoText);

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -40,6 +41,32 @@ public class ConnectionListTests
 			Assert.Equal(new[] { "10.0.0.1:1234 - 10.0.0.2:80 - UDP", "10.0.0.3:53 - 10.0.0.4:1124 - TCP", "10.0.0.5:99 - 10.0.0.6:100 - None" },
 				connections.Select(connection => connection.ToString()).OrderBy(text => text));
 			Assert.Equal(3, ((ListView)list.Controls.Find("lvwConnections", true)[0]).Items.Count);
+		}
+	}
+
+	[Fact]
+	public void AFolderDroppedOnTheListIsRefusedWithAMessage()
+	{
+		using (var list = new EndpointListForm())
+		using (var timer = new Timer { Interval = 100 })
+		{
+			list.Show();
+			Connection[] listed = list.GetConnections().ToArray();
+			string shown = null;
+			timer.Tick += (sender, e) =>
+			{
+				foreach (Form message in Application.OpenForms.Cast<Form>().Where(form => form != list).ToList())
+				{
+					shown = message.Text;
+					message.Close();
+				}
+			};
+			timer.Start();
+			var drop = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { Captures.Folder }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
+			typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { drop });
+
+			Assert.Equal(Captures.Folder, shown);
+			Assert.Equal(listed, list.GetConnections());
 		}
 	}
 }
