@@ -68,13 +68,13 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 		if (Uri.IsWellFormedUriString(file, UriKind.RelativeOrAbsolute) && !File.Exists(file))
 		{
 			string result = null;
-			var client = new System.Net.WebClient();
 			var uri = new Uri(file);
 
 			if (showInformation != null)
 			{
 				showInformation(StringResources.Lookup(520810626) + file);
 			}
+			using (var client = new System.Net.WebClient())
 			using (var stream = client.OpenRead(file))
 			{
 				string filename = client.ResponseHeaders[StringResources.Lookup(520810647)];
@@ -114,7 +114,6 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 				}
 				stream.Close();
 			}
-			client.Dispose();
 			if (result != null)
 			{
 				TempFiles.Add(result);

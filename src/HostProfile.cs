@@ -485,6 +485,13 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
     }
 
     /// <summary>
+    /// Profiles of the same address are equal, so they hash alike.
+    /// </summary>
+    public override Int32 GetHashCode() {
+        return this.ipAddrString.GetHashCode();
+    }
+
+    /// <summary>
     /// Ordering is by address, through GuiExtensions.
     /// </summary>
     public int CompareTo(HostProfile other) {

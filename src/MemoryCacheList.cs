@@ -77,7 +77,7 @@ internal sealed class MemoryCacheList<T0, T1> : IPopularityList<T0, T1> {
         lock (this.cache) {
             // MemoryCache.Add returns false when the key already exists, so the count rises only
             // for new entries.
-            if (cache.Add(PrefixKey(key), value, this.cacheItemPolicy, null)) {
+            if (cache.Add(PrefixKey(key), value, new CacheItemPolicy { AbsoluteExpiration = this.cacheItemPolicy, RemovedCallback = CountRemoval }, null)) {
                 this.count++;
             }
         }
@@ -91,6 +91,18 @@ internal sealed class MemoryCacheList<T0, T1> : IPopularityList<T0, T1> {
     public void Remove(T0 key) {
         lock (this.cache) {
             if (this.cache.Remove(PrefixKey(key), null) != null) {
+                this.count--;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Remove counts the entries it removes; entries that expire or that the cache evicts are
+    /// counted here.
+    /// </summary>
+    private void CountRemoval(CacheEntryRemovedArguments arguments) {
+        if (arguments.RemovedReason != CacheEntryRemovedReason.Removed) {
+            lock (this.cache) {
                 this.count--;
             }
         }
