@@ -114,8 +114,7 @@ public class MainFormTests
 		var frames = Captures.TcpSession("10.0.0.1", 50000, "10.0.0.2", 80, Captures.Text("a"));
 		frames.AddRange(Captures.TcpSession("10.0.0.1", 50001, "10.0.0.2", 81, Captures.Text("b")));
 		frames.AddRange(Captures.TcpSession("10.0.0.1", 50002, "10.0.0.2", 80, Captures.Text("c")));
-		using (var pipeline = new PacketPipeline(Captures.WritePcap("filtered.pcap", frames)))
-		using (var filtered = new PacketPipeline(pipeline.Source(), new PortFilter()))
+		using (var filtered = new PacketPipeline(CaptureFile2.OpenFile(Captures.WritePcap("filtered.pcap", frames), 0, null), new PortFilter()))
 		{
 			Task<int> read = Task.Run(() =>
 			{
