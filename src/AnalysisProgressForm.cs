@@ -9,98 +9,98 @@ using System.Threading;
 public sealed class AnalysisProgressForm : Form
 {
 	private readonly TimeSpan progUpdateRate = new TimeSpan(0, 0, 0, 0, 100);
-	private CaptureSet CapLoad = null;
+	private CaptureSet captureSet = null;
 	private bool loaderStopped;
 	private DateTime lastUpdate;
-	private System.Windows.Forms.Timer aggreUpdateTimer;
+	private System.Windows.Forms.Timer updateTimer;
 	private IContainer components;
 	private ProgressBar progressBar;
-	private CheckBox cbx_downloadFile;
-	private TextBox progLabel;
-	private static bool DownloadFiles = true;
+	private CheckBox cbx_closeWhenDone;
+	private TextBox progressLog;
+	private static bool CloseWhenDone = true;
 
 	internal AnalysisProgressForm()
 	{
-		this.CapLoad = null;
+		this.captureSet = null;
 
 		InitializeForm();
-		this.cbx_downloadFile.Checked = DownloadFiles;
+		this.cbx_closeWhenDone.Checked = CloseWhenDone;
 		this.lastUpdate = DateTime.MinValue;
-		this.aggreUpdateTimer = new System.Windows.Forms.Timer();
-		this.aggreUpdateTimer.Tick += new EventHandler(UpdateTimer_Tick);
-		this.aggreUpdateTimer.Interval = 200;
-		this.aggreUpdateTimer.Start();
+		this.updateTimer = new System.Windows.Forms.Timer();
+		this.updateTimer.Tick += new EventHandler(UpdateTimer_Tick);
+		this.updateTimer.Interval = 200;
+		this.updateTimer.Start();
 	}
 
 	private void UpdateTimer_Tick(object sender, EventArgs e)
 	{
-		UpdateFormState(CapLoad);
+		UpdateFormState(captureSet);
 	}
 
 	/// <summary>
 	/// Aggregate connections while displaying the progress in this form.
 	/// </summary>
-	public List<ConnectionFlow> RunAnalysis(CaptureSet capLoad,
+	public List<ConnectionFlow> RunAnalysis(CaptureSet captureSet,
 		ICollection<ProtocolIdentification.ProtocolModel> protoModels,
-		List<ProtocolIdentification.AttributeMeters.IAttributeMeter> meters, bool byDirection,
-		bool forceUnprocessed, IDictionary<string, int> usePorts, out IEnumerable<HostProfile> frameMapping,
-        bool WmxShowAllSummary)
+		List<ProtocolIdentification.AttributeMeters.IAttributeMeter> meters, bool calculateAttributes,
+		bool forceUnprocessed, IDictionary<string, int> meterWeights, out IEnumerable<HostProfile> hostProfiles,
+        bool collectHosts)
 	{
-		this.CapLoad = capLoad;
+		this.captureSet = captureSet;
 		DateTime start = DateTime.Now;
 		AppendLog(StringResources.Lookup(520811245));
-		lock (capLoad)
+		lock (captureSet)
 		{
-			foreach (CaptureFile2 f in capLoad.GetCaptures())
+			foreach (CaptureFile2 f in captureSet.GetCaptures())
 			{
 				AppendLog(f.GetFileInfo().Name + StringResources.Lookup(520814337) + f.GetFileInfo().Length.ToString() + StringResources.Lookup(520811254));
 			}
 		}
 
-		int datagramsCount = 0;
-		SortedList<Connection, ConnectionFlow> dict = new SortedList<Connection, ConnectionFlow>();
-		List<ConnectionFlow> conData = new List<ConnectionFlow>();
+		int packetCount = 0;
+		SortedList<Connection, ConnectionFlow> flowsByConnection = new SortedList<Connection, ConnectionFlow>();
+		List<ConnectionFlow> flows = new List<ConnectionFlow>();
 
-		int _mtu = 17;
-		int _maxDatagramSize = 4000;
-		int _timeout = 3000;
-		using (var connectionAggregator = new QueueWorker(_mtu, _maxDatagramSize, _timeout, () => Thread.Sleep(50), protoModels, meters, byDirection, usePorts, WmxShowAllSummary))
+		int flowTimeoutMinutes = 17;
+		int maxFlows = 4000;
+		int idleInterval = 3000;
+		using (var connectionAggregator = new QueueWorker(flowTimeoutMinutes, maxFlows, idleInterval, () => Thread.Sleep(50), protoModels, meters, calculateAttributes, meterWeights, collectHosts))
 		{
-			foreach (ConnectionFlow conDat in connectionAggregator.aggregate(capLoad.SortedBulkerator))
+			foreach (ConnectionFlow flow in connectionAggregator.aggregate(captureSet.SortedPackets))
 			{
-				datagramsCount += conDat.GetTotalBytes();
-				if (conDat.GetByteCount() > 0 || forceUnprocessed)
+				packetCount += flow.GetPacketCount();
+				if (flow.GetByteCount() > 0 || forceUnprocessed)
 				{
-					if (!dict.ContainsKey(conDat.GetEndpoints()))
+					if (!flowsByConnection.ContainsKey(flow.GetEndpoints()))
 					{
-						dict.Add(conDat.GetEndpoints(), conDat);
-						conData.Add(conDat);
+						flowsByConnection.Add(flow.GetEndpoints(), flow);
+						flows.Add(flow);
 					}
 					else
 					{
-						ConnectionFlow existing = dict[conDat.GetEndpoints()];
+						ConnectionFlow existing = flowsByConnection[flow.GetEndpoints()];
 						DateTime end = existing.GetLastSeen();
-						if (end.AddMinutes(10.0) < conDat.GetLastSeen())
+						if (end.AddMinutes(10.0) < flow.GetLastSeen())
 						{
-							dict[conDat.GetEndpoints()] = conDat;  // follow up communication on same ports/protocol 10 minutes later is considered a new seperate connection
-							conData.Add(conDat);
+							flowsByConnection[flow.GetEndpoints()] = flow;  // follow up communication on same ports/protocol 10 minutes later is considered a new seperate connection
+							flows.Add(flow);
 						}
 						else
-							existing.MergeFrom(conDat);
+							existing.MergeFrom(flow);
 					}
 				}
 
 				if (loaderStopped)
 				{
-					frameMapping = connectionAggregator.getFlowFrames();
-					return conData;
+					hostProfiles = connectionAggregator.getHostProfiles();
+					return flows;
 				}
 			}
-			frameMapping = connectionAggregator.getFlowFrames();
+			hostProfiles = connectionAggregator.getHostProfiles();
 		}
-		aggreUpdateTimer.Stop();
+		updateTimer.Stop();
 		UpdateProgressBar(100);
-		if (this.cbx_downloadFile.Checked && !loaderStopped)
+		if (this.cbx_closeWhenDone.Checked && !loaderStopped)
 		{
 			try
 			{
@@ -111,44 +111,44 @@ public sealed class AnalysisProgressForm : Form
 		else
 		{
 			long bytes;
-			lock (capLoad)
+			lock (captureSet)
 			{
-				bytes = capLoad.TotalSize();
+				bytes = captureSet.TotalSize();
 			}
 			DateTime end = DateTime.Now;
 			TimeSpan duration = end.Subtract(start);
-			lock (capLoad)
+			lock (captureSet)
 			{
 				AppendLog(StringResources.Lookup(520811008) + duration.TotalSeconds.ToString() + StringResources.Lookup(520811029));
-				AppendLog(StringResources.Lookup(520811052) + conData.Count);
-				AppendLog(StringResources.Lookup(520811069) + datagramsCount + StringResources.Lookup(520814337) + (int)(datagramsCount / duration.TotalSeconds) + StringResources.Lookup(520811085));
-				AppendLog(StringResources.Lookup(520811100) + capLoad.SortedBulkerator);
-				AppendLog(StringResources.Lookup(520811109) + capLoad.Limit);
+				AppendLog(StringResources.Lookup(520811052) + flows.Count);
+				AppendLog(StringResources.Lookup(520811069) + packetCount + StringResources.Lookup(520814337) + (int)(packetCount / duration.TotalSeconds) + StringResources.Lookup(520811085));
+				AppendLog(StringResources.Lookup(520811100) + captureSet.SortedPackets);
+				AppendLog(StringResources.Lookup(520811109) + captureSet.Limit);
 				AppendLog(StringResources.Lookup(520811404) + bytes + StringResources.Lookup(520814337) + (bytes / duration.TotalSeconds / 1024.0 / 1024.0).ToString(StringResources.Lookup(520811421)) +
 					StringResources.Lookup(520811413) + (bytes * 8 / duration.TotalSeconds / 1024.0 / 1024.0).ToString(StringResources.Lookup(520811421)) + StringResources.Lookup(520811431));
-				if (datagramsCount > 0)
-					AppendLog(StringResources.Lookup(520811440) + bytes / datagramsCount);
-				foreach (CaptureFile2 info in capLoad.GetCaptures())
+				if (packetCount > 0)
+					AppendLog(StringResources.Lookup(520811440) + bytes / packetCount);
+				foreach (CaptureFile2 capture in captureSet.GetCaptures())
 				{
-					foreach (KeyValuePair<long, long> tcp in info.GetOffsets())
+					foreach (KeyValuePair<long, long> range in capture.GetOffsets())
 					{
-						AppendLog(StringResources.Lookup(520811484) + info.GetFileInfo().Name + StringResources.Lookup(520809297) +
-							tcp.Key + StringResources.Lookup(520811515) + tcp.Value + StringResources.Lookup(520811505) + (tcp.Key + tcp.Value) + StringResources.Lookup(520809450));
+						AppendLog(StringResources.Lookup(520811484) + capture.GetFileInfo().Name + StringResources.Lookup(520809297) +
+							range.Key + StringResources.Lookup(520811515) + range.Value + StringResources.Lookup(520811505) + (range.Key + range.Value) + StringResources.Lookup(520809450));
 					}
 				}
 			}
 		}
-		return conData;
+		return flows;
 	}
 
-	private void UpdateFormState(CaptureSet capLoad)
+	private void UpdateFormState(CaptureSet captureSet)
 	{
 		if (!loaderStopped && DateTime.Now > this.lastUpdate.Add(this.progUpdateRate))
 		{
 			this.lastUpdate = DateTime.Now;
-			if (CapLoad != null)
+			if (captureSet != null)
 			{
-				long percent = 100L * capLoad.TotalPacketCount() / CapLoad.TotalSize();
+				long percent = 100L * captureSet.TotalBytesRead() / captureSet.TotalSize();
 				UpdateProgressBar((int)percent);
 			}
 			this.lastUpdate = DateTime.Now;
@@ -187,21 +187,21 @@ public sealed class AnalysisProgressForm : Form
 	public void AppendLog(string text)
 	{
 		if (!this.loaderStopped)
-			GuiExtensions.AppendTextWithLock(progLabel, text + StringResources.Lookup(520809450));
+			GuiExtensions.AppendTextWithLock(progressLog, text + StringResources.Lookup(520809450));
 	}
 
 	private void clicked_closeForm(object sender, FormClosingEventArgs e)
 	{
 		this.loaderStopped = true;
-		if (aggreUpdateTimer != null && aggreUpdateTimer.Enabled)
+		if (updateTimer != null && updateTimer.Enabled)
 		{
-			aggreUpdateTimer.Stop();
+			updateTimer.Stop();
 		}
 	}
 
-	private void cbx_downloadFile_CheckChanged(object sender, EventArgs e)
+	private void cbx_closeWhenDone_CheckChanged(object sender, EventArgs e)
 	{
-		DownloadFiles = cbx_downloadFile.Checked;
+		CloseWhenDone = cbx_closeWhenDone.Checked;
 	}
 
 	protected override void Dispose(bool disposing)
@@ -217,8 +217,8 @@ public sealed class AnalysisProgressForm : Form
 	{
 		ComponentResourceManager resources = new ComponentResourceManager(typeof(AnalysisProgressForm));
 		this.progressBar = new ProgressBar();
-		this.cbx_downloadFile = new CheckBox();
-		this.progLabel = new TextBox();
+		this.cbx_closeWhenDone = new CheckBox();
+		this.progressLog = new TextBox();
 		this.SuspendLayout();
 		// 
 		// progressBar
@@ -230,37 +230,37 @@ public sealed class AnalysisProgressForm : Form
 		this.progressBar.Style = ProgressBarStyle.Marquee;
 		this.progressBar.TabIndex = 0;
 		// 
-		// cbx_downloadFile
+		// cbx_closeWhenDone
 		// 
-		this.cbx_downloadFile.AutoSize = true;
-		this.cbx_downloadFile.Checked = true;
-		this.cbx_downloadFile.CheckState = CheckState.Checked;
-		this.cbx_downloadFile.Location = new Point(13, 52);
-		this.cbx_downloadFile.Name = StringResources.Lookup(520811292);
-		this.cbx_downloadFile.Size = new Size(176, 17);
-		this.cbx_downloadFile.TabIndex = 1;
-		this.cbx_downloadFile.Text = StringResources.Lookup(520811325);
-		this.cbx_downloadFile.UseVisualStyleBackColor = true;
-		this.cbx_downloadFile.Click += new EventHandler(this.cbx_downloadFile_CheckChanged);
+		this.cbx_closeWhenDone.AutoSize = true;
+		this.cbx_closeWhenDone.Checked = true;
+		this.cbx_closeWhenDone.CheckState = CheckState.Checked;
+		this.cbx_closeWhenDone.Location = new Point(13, 52);
+		this.cbx_closeWhenDone.Name = StringResources.Lookup(520811292);
+		this.cbx_closeWhenDone.Size = new Size(176, 17);
+		this.cbx_closeWhenDone.TabIndex = 1;
+		this.cbx_closeWhenDone.Text = StringResources.Lookup(520811325);
+		this.cbx_closeWhenDone.UseVisualStyleBackColor = true;
+		this.cbx_closeWhenDone.Click += new EventHandler(this.cbx_closeWhenDone_CheckChanged);
 		// 
-		// progLabel
+		// progressLog
 		// 
-		this.progLabel.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-		this.progLabel.Location = new Point(12, 76);
-		this.progLabel.Multiline = true;
-		this.progLabel.Name = StringResources.Lookup(520811347);
-		this.progLabel.ReadOnly = true;
-		this.progLabel.ScrollBars = ScrollBars.Vertical;
-		this.progLabel.Size = new Size(260, 176);
-		this.progLabel.TabIndex = 2;
+		this.progressLog.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+		this.progressLog.Location = new Point(12, 76);
+		this.progressLog.Multiline = true;
+		this.progressLog.Name = StringResources.Lookup(520811347);
+		this.progressLog.ReadOnly = true;
+		this.progressLog.ScrollBars = ScrollBars.Vertical;
+		this.progressLog.Size = new Size(260, 176);
+		this.progressLog.TabIndex = 2;
 		// 
 		// AnalysisProgressForm
 		// 
 		this.AutoScaleDimensions = new SizeF(6F, 13F);
 		this.AutoScaleMode = AutoScaleMode.Font;
 		this.ClientSize = new Size(284, 264);
-		this.Controls.Add(this.progLabel);
-		this.Controls.Add(this.cbx_downloadFile);
+		this.Controls.Add(this.progressLog);
+		this.Controls.Add(this.cbx_closeWhenDone);
 		this.Controls.Add(this.progressBar);
 		this.Icon = (Icon)resources.GetObject(StringResources.Lookup(520808352));
 		this.MaximizeBox = false;

@@ -278,11 +278,11 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 					}
 					if (frame.UsesNanoseconds)
 					{
-						nanosecondCount += connection.GetTotalBytes() / extracted.GetFrameSources().Count;
+						nanosecondCount += connection.GetPacketCount() / extracted.GetFrameSources().Count;
 					}
 					else
 					{
-						microsecondCount += connection.GetTotalBytes() / extracted.GetFrameSources().Count;
+						microsecondCount += connection.GetPacketCount() / extracted.GetFrameSources().Count;
 					}
 				}
 

@@ -8,14 +8,14 @@ public sealed class CaptureSet : CaptureSetBase, IDisposable
 {
 	private ICollection<CaptureFile2> captures;
 
-	private IFrameFilter settings;
+	private IFrameFilter filter;
 	private int count;
 	private int limit;
 
-	public CaptureSet(ICollection<CaptureFile2> captures, IFrameFilter settings)
+	public CaptureSet(ICollection<CaptureFile2> captures, IFrameFilter filter)
 	{
 		this.captures = captures;
-		this.settings = settings;
+		this.filter = filter;
 	}
 
 	public ICollection<CaptureFile2> GetCaptures()
@@ -70,14 +70,14 @@ public sealed class CaptureSet : CaptureSetBase, IDisposable
 	/// The packets of all captures, each capture read through its own pipeline with this set's
 	/// filter, the earliest timestamp first.
 	/// </summary>
-	public IEnumerable<CapturedPacket> SortedBulkerator
+	public IEnumerable<CapturedPacket> SortedPackets
 	{
 		get
 		{
 			var pipelines = new List<PacketPipeline>();
 			foreach (CaptureFile2 capture in captures)
 			{
-				pipelines.Add(new PacketPipeline(capture, settings));
+				pipelines.Add(new PacketPipeline(capture, filter));
 			}
 			try
 			{
@@ -108,22 +108,22 @@ public sealed class CaptureSet : CaptureSetBase, IDisposable
 
 	public long TotalSize()
 	{
-		long num = 0L;
+		long total = 0L;
 		foreach (CaptureFile2 capture in captures)
 		{
-			num += capture.GetFileInfo().Length;
+			total += capture.GetFileInfo().Length;
 		}
-		return num;
+		return total;
 	}
 
-	public long TotalPacketCount()
+	public long TotalBytesRead()
 	{
-		long num = 0L;
+		long total = 0L;
 		foreach (CaptureFile2 capture in captures)
 		{
-			num += capture.GetTotalLength();
+			total += capture.GetTotalLength();
 		}
-		return num;
+		return total;
 	}
 
 	/// <summary>
@@ -132,8 +132,8 @@ public sealed class CaptureSet : CaptureSetBase, IDisposable
 	/// </summary>
 	private KeyValuePair<DateTime, PacketPipeline> FindEarliestOther(ICollection<PacketPipeline> pipelines, PacketPipeline currentPipeline)
 	{
-		DateTime maxValue = DateTime.MaxValue;
-		PacketPipeline value = null;
+		DateTime earliestTime = DateTime.MaxValue;
+		PacketPipeline earliest = null;
 		foreach (PacketPipeline pipeline in pipelines)
 		{
 			if (pipeline != currentPipeline)
@@ -141,16 +141,16 @@ public sealed class CaptureSet : CaptureSetBase, IDisposable
 				CapturedPacket current = pipeline.DequeueNextPacket();
 				if (current != null)
 				{
-					DateTime maxValue2 = current.GetFrame().GetPacket().GetTimestamp();
-					if (maxValue2 < maxValue)
+					DateTime time = current.GetFrame().GetPacket().GetTimestamp();
+					if (time < earliestTime)
 					{
-						maxValue = maxValue2;
-						value = pipeline;
+						earliestTime = time;
+						earliest = pipeline;
 					}
 				}
 			}
 		}
-		return new KeyValuePair<DateTime, PacketPipeline>(maxValue, value);
+		return new KeyValuePair<DateTime, PacketPipeline>(earliestTime, earliest);
 	}
 
 	public void Dispose()

@@ -20,7 +20,7 @@ public sealed partial class ConnectionFlow
 			private Packet firstPacket;
 			private Packet lastPacket;
 			private HashSet<IFrameSource> frameSources;
-			private int byteCount;
+			private int packetCount;
 			public FlowFileStats(CaptureFile2 file)
 			{
 				this.SetCaptureFile(file);
@@ -52,9 +52,9 @@ public sealed partial class ConnectionFlow
 			/// <summary>
 			/// The number of the flow's packets in this file.
 			/// </summary>
-			public int GetByteCount()
+			public int GetPacketCount()
 			{
-				return this.byteCount;
+				return this.packetCount;
 			}
 			/// <summary>
 			/// Packets come in file order, so the first one added stays first and the latest is last.
@@ -67,7 +67,7 @@ public sealed partial class ConnectionFlow
 				}
 				this.lastPacket = packet;
 				this.frameSources.Add(packet.GetSource());
-				this.byteCount++;
+				this.packetCount++;
 			}
 			public void Merge(FlowFileStats other)
 			{
@@ -80,7 +80,7 @@ public sealed partial class ConnectionFlow
 					this.lastPacket = other.lastPacket;
 				}
 				this.frameSources.UnionWith(other.frameSources);
-				this.byteCount += other.byteCount;
+				this.packetCount += other.packetCount;
 			}
 		}
 		/// <summary>
@@ -105,7 +105,7 @@ public sealed partial class ConnectionFlow
 		private ConnectionFlow.FlowState flowState;
 		private ProtocolBase handler;
 		/// <summary>
-		/// Sum of payload lengths, unlike GetTotalBytes, which sums per-file segment counts.
+		/// Sum of payload lengths, unlike GetPacketCount, which sums the per-file packet counts.
 		/// </summary>
 		private long byteCount;
 		private bool calculateAttributes;
@@ -169,14 +169,14 @@ public sealed partial class ConnectionFlow
 		{
 			return this.segments;
 		}
-		public int GetTotalBytes()
+		public int GetPacketCount()
 		{
-			int num = 0;
+			int count = 0;
 			foreach (ConnectionFlow.FlowFileStats current in this.segments.Values)
 			{
-				num += current.GetByteCount();
+				count += current.GetPacketCount();
 			}
-			return num;
+			return count;
 		}
 		public long GetByteCount()
 		{

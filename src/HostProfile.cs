@@ -380,7 +380,7 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
 
         // UDP server guess, made only when the flow's packet count is exactly 2, the flow's client
         // is another host, and this host sent the packet.
-        if (cc.GetEndpoints().GetProtocol() == Connection.TransportProtocol.UDP && cc.GetTotalBytes() == 2 && null != cc.GetSourceEndpoint()) {
+        if (cc.GetEndpoints().GetProtocol() == Connection.TransportProtocol.UDP && cc.GetPacketCount() == 2 && null != cc.GetSourceEndpoint()) {
             if (!cc.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
                 if (cs.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
                     UInt16 localPort = (UInt16)cs.GetSourceEndpoint().Port;

@@ -191,7 +191,7 @@ public sealed class MainForm : Form
 		}
 		foreach (ConnectionFlow flow in flows)
 		{
-			flowTable.Rows.Add(flow, flow.GetFirstSeen(), flow.GetDuration(), flow.GetTotalBytes(), flow.GetByteCount(), flow.GetFlowState().ToString());
+			flowTable.Rows.Add(flow, flow.GetFirstSeen(), flow.GetDuration(), flow.GetPacketCount(), flow.GetByteCount(), flow.GetFlowState().ToString());
 		}
 		// The time span may have grown, so every flow's timeline is drawn again.
 		var timeline = new TimelineBitmap(timeStart, timeEnd, flowTable.Rows.Count);

@@ -96,7 +96,7 @@ internal sealed class QueueWorker : IDisposable
 	/// <summary>
 	/// The profiles of the hosts seen, empty when hosts are not collected.
 	/// </summary>
-	public IEnumerable<HostProfile> getFlowFrames()
+	public IEnumerable<HostProfile> getHostProfiles()
 	{
 		return hosts == null ? new List<HostProfile>() : hosts.GetHosts();
 	}
