@@ -6,23 +6,23 @@ using PacketParser.Utils;
 
 internal sealed partial class CaptureFile : CaptureFile2
 {
-	private List<Section> blocks;
+	private List<Section> sections;
 	private int dataOffset;
 
 	/// <summary>
 	/// Scans the leading header blocks only, recording sections and interfaces, and stops at the
 	/// first packet block whose offset becomes the data start.
 	/// </summary>
-	internal CaptureFile(string relativeFilePath, int maxConnectionTimeoutInMillis = 0)
-		: base(relativeFilePath, maxConnectionTimeoutInMillis)
+	internal CaptureFile(string relativeFilePath, int index = 0)
+		: base(relativeFilePath, index)
 	{
-		blocks = new List<Section>();
+		sections = new List<Section>();
 		using (FileStream fileStream = GetFileInfo().OpenRead())
 		{
 			uint blockType = ReadUInt32(fileStream, false);
 			// The first block of a pcapng file must be a Section Header Block; its type reads the
 			// same in either byte order.
-			if (blockType != 168627466u)
+			if (blockType != (uint)RecordBlock.PcapNgBlockType.SectionHeader)
 			{
 				throw new InvalidDataException("Does not appear to be a valid pcapng file.");
 			}
@@ -31,13 +31,11 @@ internal sealed partial class CaptureFile : CaptureFile2
 			// byte-order magic.
 			SectionHeaderBlock shBlock = new SectionHeaderBlock(fileStream, blockType);
 
-			Section currentSection;
-			Section firstSection = new Section();
-			firstSection.SetBigEndian(shBlock.IsBigEndian());
-			firstSection.SetOffset(0L);
-			firstSection.SetCapture(this);
-			currentSection = firstSection;
-			blocks.Add(currentSection);
+			Section currentSection = new Section();
+			currentSection.SetBigEndian(shBlock.IsBigEndian());
+			currentSection.SetOffset(0L);
+			currentSection.SetCapture(this);
+			sections.Add(currentSection);
 			while (true)
 			{
 				blockType = ReadUInt32(fileStream, currentSection.IsBigEndian());
@@ -81,24 +79,24 @@ internal sealed partial class CaptureFile : CaptureFile2
 	/// Sections are added in ascending offset order, so the last one starting at or before pos is
 	/// the section containing it; null if pos precedes them all.
 	/// </summary>
-	private Section FindBlockAt(long pos)
+	private Section FindSectionAt(long pos)
 	{
-		Section retBlock = null;
+		Section found = null;
 
-		foreach (Section block in blocks)
+		foreach (Section section in sections)
 		{
-			if (block.GetOffset() <= pos)
+			if (section.GetOffset() <= pos)
 			{
-				retBlock = block;
+				found = section;
 			}
 		}
 
-		return retBlock;
+		return found;
 	}
 
 	private void ReadBlock(uint blockType, FileStream fileStream, ref Section currentSection)
 	{
-		if (blockType == 1)
+		if (blockType == (uint)RecordBlock.PcapNgBlockType.InterfaceDescription)
 		{
 			InterfaceBlock idBlock = new InterfaceBlock(fileStream, blockType, currentSection.IsBigEndian());
 			InterfaceEntry entry = new InterfaceEntry(currentSection, idBlock);
@@ -110,21 +108,19 @@ internal sealed partial class CaptureFile : CaptureFile2
 				return;
 			}
 		}
-		else if (blockType == 168627466)
+		else if (blockType == (uint)RecordBlock.PcapNgBlockType.SectionHeader)
 		{
 			// The type field was already consumed, so the section starts 4 bytes earlier.
 			long position = fileStream.Position - 4L;
 			SectionHeaderBlock shBlock = new SectionHeaderBlock(fileStream, blockType);
 
-			Section section;
-			Section newSection = new Section();
-			newSection.SetBigEndian(shBlock.IsBigEndian());
-			newSection.SetOffset(position);
-			newSection.SetCapture(this);
-			section = newSection;
-			if (!this.blocks.Contains(section))
+			Section section = new Section();
+			section.SetBigEndian(shBlock.IsBigEndian());
+			section.SetOffset(position);
+			section.SetCapture(this);
+			if (!this.sections.Contains(section))
 			{
-				this.blocks.Add(section);
+				this.sections.Add(section);
 				// A new section resets the interface numbering and may change the byte order.
 				currentSection = section;
 				return;
@@ -143,7 +139,7 @@ internal sealed partial class CaptureFile : CaptureFile2
 
 	protected override Frame2 ReadFrame(FileStream fileStream, int index)
 	{
-		Section section = this.FindBlockAt(fileStream.Position);
+		Section section = this.FindSectionAt(fileStream.Position);
 		PacketBlock packetBlock;
 		return this.ReadPacketFrame(fileStream, index, ref section, out packetBlock);
 	}
@@ -183,7 +179,7 @@ internal sealed partial class CaptureFile : CaptureFile2
 		{
 			fileStream.Position = dataOffset;
 			PacketBlock packetBlock;
-			Section section = blocks[0];
+			Section section = sections[0];
 			return ReadPacketFrame(fileStream, 1, ref section, out packetBlock).GetPacket();
 		}
 	}

@@ -24,7 +24,7 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 	/// The header of the file's first record.
 	/// </summary>
 	public abstract Packet GetFirstPacket();
-	protected abstract Frame2 ReadFrame(FileStream stream, int length);
+	protected abstract Frame2 ReadFrame(FileStream stream, int index);
 	protected abstract long GetNextOffset(FileStream stream, long offset);
 
 	/// <summary>
@@ -123,34 +123,34 @@ public abstract partial class CaptureFile2 : IComparable<CaptureFile2>
 
 		// let's autodetect format
 		byte[] magicBuf;
-		uint dataMagic;
-		uint dataMagic4;
+		uint magicBigEndian;
+		uint magicLittleEndian;
 		using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read))
 		{
 			try
 			{
 				magicBuf = ReadBytes(stream, 4);
-				dataMagic = BinaryHelpers.ReadUInt32(magicBuf, 0, false);
-				dataMagic4 = BinaryHelpers.ReadUInt32(magicBuf, 0, true);
+				magicBigEndian = BinaryHelpers.ReadUInt32(magicBuf, 0, false);
+				magicLittleEndian = BinaryHelpers.ReadUInt32(magicBuf, 0, true);
 			}
 			catch (Exception ex)
 			{
 				throw new InvalidDataException(StringResources.Lookup(520810737), ex);
 			}
 		}
-		if (2712847316u == dataMagic4)
+		if (PcapFileReader.magicNumber == magicLittleEndian)
 		{
 			return new PcapFileReader(file, index);
 		}
-		if (2712847316u == dataMagic)
+		if (PcapFileReader.magicNumber == magicBigEndian)
 		{
 			return new PcapFileReader(file, index);
 		}
-		if (168627466u == dataMagic)
+		if ((uint)CaptureFile.RecordBlock.PcapNgBlockType.SectionHeader == magicBigEndian)
 		{
 			return new CaptureFile(file, index);
 		}
-		if ((dataMagic >> 16) == 8075u)
+		if ((magicBigEndian >> 16) == 8075u)
 		{
 			var testName = new System.IO.FileInfo(file).Name;
 			if (showInformation != null)

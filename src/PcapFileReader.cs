@@ -8,7 +8,7 @@ using PcapFileHandler;
 /// </summary>
 public sealed class PcapFileReader : CaptureFile2, IFrameSource
 {
-    internal PcapFileReader(string from, int side = 0) : base(from, side)
+    internal PcapFileReader(string fileName, int index = 0) : base(fileName, index)
     {
         //begin by loading the global header to determine whether it is in big or little-endian format
         byte[] rawHeader;
@@ -19,13 +19,13 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
         //Magic # is first, determines the bit/byte order
         if (magicNumber == BinaryHelpers.ReadUInt32(rawHeader, 0, true))
         {
-            isBigEndian = true;
+            isLittleEndian = true;
         }
         else
         {
             if (magicNumber == BinaryHelpers.ReadUInt32(rawHeader, 0, false))
             {
-                isBigEndian = false;
+                isLittleEndian = false;
             }
             else
             {
@@ -33,9 +33,9 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
             }
         }
         //Version Major/Minor ignored
-        timeZoneOffset = (int)BinaryHelpers.ReadUInt32(rawHeader, 8, isBigEndian);
+        timeZoneOffset = (int)BinaryHelpers.ReadUInt32(rawHeader, 8, isLittleEndian);
         //MaxCapturedLength ignored
-        datalink = BinaryHelpers.ReadUInt32(rawHeader, 20, isBigEndian);
+        datalink = BinaryHelpers.ReadUInt32(rawHeader, 20, isLittleEndian);
     }
 
     public PcapFrame.DataLinkTypeEnum DataLinkType
@@ -43,9 +43,9 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
         get { return PcapFrame.GetDataLinkType(datalink); }
     }
 
-    public bool IsBigEndian
+    public bool IsLittleEndian
     {
-        get { return isBigEndian; }
+        get { return isLittleEndian; }
     }
 
     /// <summary>
@@ -68,8 +68,8 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
             packetFile.Position = PcapHeaderLength;
             try
             {
-                byte[] noHeader;
-                return ParseRecordHeader(packetFile, 1, out noHeader);
+                byte[] rawHeader;
+                return ParseRecordHeader(packetFile, 1, out rawHeader);
             }
             catch (IndexOutOfRangeException)
             {
@@ -83,11 +83,11 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
     protected override Frame2 ReadFrame(FileStream packetFile, int absolutePacketNumber)
     {
         byte[] rawHeader;
-        Packet prevFrame = ParseRecordHeader(packetFile, absolutePacketNumber, out rawHeader);
+        Packet packet = ParseRecordHeader(packetFile, absolutePacketNumber, out rawHeader);
         // The record header has already limited the captured length to maxPacketSize, so the cast
         // to int cannot overflow.
-        byte[] rawData = ReadBytes(packetFile, (int)prevFrame.CapturedLength);
-        return new Frame2(this, prevFrame, rawData, prevFrame.GetTimestamp());
+        byte[] rawData = ReadBytes(packetFile, (int)packet.CapturedLength);
+        return new Frame2(this, packet, rawData, packet.GetTimestamp());
     }
 
     internal Packet ParseRecordHeader(FileStream packetFile, int currentPacketIndex, out byte[] rawHeader)
@@ -96,12 +96,12 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
         //read in the header
         rawHeader = ReadBytes(packetFile, recordHeaderLength);
         //timestamp_sec is seconds after 1/1/1970 00:00 GMT (may have leap seconds in it), timestamp_usec is microseconds after timestamp_sec
-        long timestampSec = BinaryHelpers.ReadUInt32(rawHeader, 0, IsBigEndian);
-        long timestampUsec = BinaryHelpers.ReadUInt32(rawHeader, 4, IsBigEndian);
-        // Despite its name this holds 100-nanosecond ticks: microseconds multiplied by 10. For
-        // example, 1 s and 5 µs gives 10,000,050 ticks.
-        long timestampMsec = (timestampSec * 1000000L + timestampUsec)*10L;
-        DateTime nextStamp = BinaryHelpers.UnixEpoch.AddTicks(timestampMsec);
+        long timestampSec = BinaryHelpers.ReadUInt32(rawHeader, 0, IsLittleEndian);
+        long timestampUsec = BinaryHelpers.ReadUInt32(rawHeader, 4, IsLittleEndian);
+        // 100-nanosecond ticks: microseconds multiplied by 10. For example, 1 s and 5 µs gives
+        // 10,000,050 ticks.
+        long timestampTicks = (timestampSec * 1000000L + timestampUsec)*10L;
+        DateTime nextStamp = BinaryHelpers.UnixEpoch.AddTicks(timestampTicks);
 
         //adjust the future estimated min time value or establish one if none is identified.
         DateTime effMinDate = GetTimeStart();
@@ -137,8 +137,8 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
         }
 
         //read in the length value and flag if it is insane
-        uint lengthOfPacket = BinaryHelpers.ReadUInt32(rawHeader, 8, IsBigEndian);
-        uint declaredLength = BinaryHelpers.ReadUInt32(rawHeader, 12, IsBigEndian);
+        uint lengthOfPacket = BinaryHelpers.ReadUInt32(rawHeader, 8, IsLittleEndian);
+        uint declaredLength = BinaryHelpers.ReadUInt32(rawHeader, 12, IsLittleEndian);
         if (lengthOfPacket > maxPacketSize)
             throw new ErrorCodeException(startByte, "Length of actual packet is " + lengthOfPacket + " bytes, greater than the stated maximum of " + maxPacketSize);
         if (declaredLength > maxPacketSize)
@@ -160,22 +160,22 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
         uint latestTimestamp = BinaryHelpers.ToUnixSeconds(GetTimeEnd().Add(offset));
 
         //try to scan in the file, but if you run into tragedy, then advance the file by a byte and try again.
-        byte[] intial = ReadBytes(packetFile, 4);
-        Queue<byte> timestamp = new Queue<byte>(intial);
+        byte[] initial = ReadBytes(packetFile, 4);
+        Queue<byte> timestamp = new Queue<byte>(initial);
         while (true)
         {
             // A 4-byte sliding window is read as a candidate timestamp, then moved forward one
             // byte at a time until a plausible header is found.
-            uint scanned = BinaryHelpers.ReadUInt32(timestamp.ToArray(), 0, isBigEndian);
+            uint scanned = BinaryHelpers.ReadUInt32(timestamp.ToArray(), 0, isLittleEndian);
             if ((scanned > earliestTimestamp) && (scanned < latestTimestamp))
             {
                 byte[] rest = ReadBytes(packetFile, 12);
 
-                uint length1 = BinaryHelpers.ReadUInt32(rest, 4, isBigEndian);
-                uint length2 = BinaryHelpers.ReadUInt32(rest, 8, isBigEndian);
+                uint capturedLength = BinaryHelpers.ReadUInt32(rest, 4, isLittleEndian);
+                uint originalLength = BinaryHelpers.ReadUInt32(rest, 8, isLittleEndian);
                 // A candidate is accepted only if its captured length is no more than its original
                 // length and both are under maxPacketSize.
-                if ((length1 <= length2) && (length2 < maxPacketSize))
+                if ((capturedLength <= originalLength) && (originalLength < maxPacketSize))
                     return pos;
             }
 
@@ -228,12 +228,12 @@ public sealed class PcapFileReader : CaptureFile2, IFrameSource
         return this;
     }
 
-    private const uint magicNumber = 2712847316u;
+    internal const uint magicNumber = 2712847316u;
     private const uint maxPacketSize = 123456u;
     private const int PcapHeaderLength = 24;
     private const int recordHeaderLength = 16;
 
-    private bool isBigEndian;
+    private bool isLittleEndian;
     private int timeZoneOffset;
     private uint datalink;
 }

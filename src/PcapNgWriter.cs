@@ -47,7 +47,7 @@ internal sealed class PcapNgWriter : IFrameWriter, IDisposable {
             raw.Clear();
             // Interface description fields: link type, a reserved 16-bit field, then the snap
             // length.
-            raw.Add((UInt16)((int)linkType));
+            raw.Add((UInt16)linkType);
             raw.Add((UInt16)0);
             raw.Add((UInt32)123456);
             WriteBlock(this.fileStream, CaptureFile.RecordBlock.PcapNgBlockType.InterfaceDescription, raw, littleEndian);
