@@ -45,9 +45,9 @@ using System.Runtime.CompilerServices;
 		/// </summary>
 		public int CompareTo(Connection otherFlowKey)
 		{
-			string text = this.lowerEndpoint.Address.ToString();
-			string value = otherFlowKey.lowerEndpoint.Address.ToString();
-			int num = text.CompareTo(value);
+			string address = this.lowerEndpoint.Address.ToString();
+			string otherAddress = otherFlowKey.lowerEndpoint.Address.ToString();
+			int num = address.CompareTo(otherAddress);
 			int result;
 			if (num != 0)
 			{
@@ -55,17 +55,16 @@ using System.Runtime.CompilerServices;
 			}
 			else
 			{
-				text = this.upperEndpoint.Address.ToString();
-				value = otherFlowKey.upperEndpoint.Address.ToString();
-				num = text.CompareTo(value);
+				address = this.upperEndpoint.Address.ToString();
+				otherAddress = otherFlowKey.upperEndpoint.Address.ToString();
+				num = address.CompareTo(otherAddress);
 				if (num != 0)
 				{
 					result = num;
 				}
 				else
 				{
-					int value2 = this.lowerEndpoint.Port;
-					num = value2.CompareTo(otherFlowKey.lowerEndpoint.Port);
+					num = this.lowerEndpoint.Port.CompareTo(otherFlowKey.lowerEndpoint.Port);
 					if (num != 0)
 					{
 						result = num;
@@ -120,22 +119,22 @@ using System.Runtime.CompilerServices;
 		/// </summary>
 		public int Compare(IPEndPoint x, IPEndPoint y)
 		{
-			List<byte> list = Connection.ToBytes(x);
-			List<byte> list2 = Connection.ToBytes(y);
+			List<byte> xBytes = Connection.ToBytes(x);
+			List<byte> yBytes = Connection.ToBytes(y);
 			int num;
 			int result;
-			if (list.Count != list2.Count)
+			if (xBytes.Count != yBytes.Count)
 			{
-				result = list.Count - list2.Count;
+				result = xBytes.Count - yBytes.Count;
 			}
 			else
 			{
-				for (int i = 0; i < list.Count; i++)
+				for (int i = 0; i < xBytes.Count; i++)
 				{
-					num = (int)list[i];
-					if (num != (int)list2[i])
+					num = xBytes[i];
+					if (num != yBytes[i])
 					{
-						result = num - (int)list2[i];
+						result = num - yBytes[i];
 						return result;
 					}
 				}

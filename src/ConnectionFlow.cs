@@ -10,9 +10,9 @@ using System.Threading;
 public sealed partial class ConnectionFlow
 	{
 		/// <summary>
-		/// p1 is the state before the change.
+		/// previousState is the state before the change.
 		/// </summary>
-		public delegate void FlowStateChangedHandler(ConnectionFlow p0, ConnectionFlow.FlowState p1);
+		public delegate void FlowStateChangedHandler(ConnectionFlow flow, ConnectionFlow.FlowState previousState);
 
 		public sealed partial class FlowFileStats
 		{
@@ -109,12 +109,12 @@ public sealed partial class ConnectionFlow
 		/// </summary>
 		private long byteCount;
 		private bool calculateAttributes;
-		private IDictionary<string, int> attributeMeterSlots;
+		private IDictionary<string, int> meterWeights;
 		/// <summary>
 		/// OR of every TCP flag byte seen, never cleared.
 		/// </summary>
 		private byte flagsRaw;
-		public ConnectionFlow(Connection flowKey, ICollection<ProtocolIdentification.ProtocolModel> protocolModels, List<ProtocolIdentification.AttributeMeters.IAttributeMeter> attributeMeters, bool calculateAttributes, IDictionary<string, int> attributeMeterSlots)
+		public ConnectionFlow(Connection flowKey, ICollection<ProtocolIdentification.ProtocolModel> protocolModels, List<ProtocolIdentification.AttributeMeters.IAttributeMeter> attributeMeters, bool calculateAttributes, IDictionary<string, int> meterWeights)
 		{
 			this.calculateAttributes = calculateAttributes;
 			this.segments = new SortedList<CaptureFile2, ConnectionFlow.FlowFileStats>();
@@ -123,7 +123,7 @@ public sealed partial class ConnectionFlow
 			this.flowState = ConnectionFlow.FlowState.NONE;
 			this.byteCount = 0L;
 			this.handler = ProtocolDescriptor.GetInstance(attributeMeters, protocolModels);
-			this.attributeMeterSlots = attributeMeterSlots;
+			this.meterWeights = meterWeights;
 		}
 		/// <summary>
 		/// Lock-free add that retries until no other thread has replaced the delegate between the
@@ -261,8 +261,7 @@ public sealed partial class ConnectionFlow
 			{
                 // Swapped before HandlePacket, so the scorer sees the first packet that carries
                 // payload.
-                ProtocolScorer scorer = new ProtocolScorer(this, 20, this.handler.Meters, this.handler.Models, this.attributeMeterSlots);
-                this.handler = scorer;
+                this.handler = new ProtocolScorer(this, 20, this.handler.Meters, this.handler.Models, this.meterWeights);
 			}
 			if (!this.segments.ContainsKey(packet.GetFrame().GetCaptureFile()))
 			{
@@ -290,7 +289,7 @@ public sealed partial class ConnectionFlow
 				{
 					// Once the state is past NONE, empty packets change it only when FIN or RST is
 					// set.
-					TcpPacket tcpPacket = (TcpPacket)packet.GetTcpPacket();
+					TcpPacket tcpPacket = packet.GetTcpPacket();
 					if (tcpPacket.FlagBits.Fin || tcpPacket.FlagBits.Reset)
 					{
                         this.SetFlowState(ConnectionFlow.FlowState.CLOSING);
@@ -314,16 +313,16 @@ public sealed partial class ConnectionFlow
 		}
 		public override string ToString()
 		{
-			IPEndPoint x = this.GetSourceEndpoint();
-			IPEndPoint iPEndPoint;
+			IPEndPoint source = this.GetSourceEndpoint();
+			IPEndPoint destination;
 			// Needs a source endpoint, so call only after a packet has been processed.
-			if (this.connection.GetUpperEndpoint().Equals(x))
+			if (this.connection.GetUpperEndpoint().Equals(source))
 			{
-				iPEndPoint = this.connection.GetLowerEndpoint();
+				destination = this.connection.GetLowerEndpoint();
 			}
 			else
 			{
-				iPEndPoint = this.connection.GetUpperEndpoint();
+				destination = this.connection.GetUpperEndpoint();
 			}
 			string text = this.connection.GetProtocol().ToString();
 			if (this.handler.ComputeBestMatch() != null && this.handler.ComputeBestMatch().Item1 != null)
@@ -332,9 +331,9 @@ public sealed partial class ConnectionFlow
 			}
 			return string.Concat(new string[]
 			{
-				x.ToString(),
+				source.ToString(),
 				" <--> ",
-				iPEndPoint.ToString(),
+				destination.ToString(),
 				" | ",
 				text
 			});
@@ -362,7 +361,6 @@ public sealed partial class ConnectionFlow
 		{
 			// Finishes the old handler first; the fresh descriptor gets only the protocol models.
 			this.handler.Finish();
-            ProtocolDescriptor descriptor = new ProtocolDescriptor(this.handler.Models);
-            this.handler = descriptor;
+            this.handler = new ProtocolDescriptor(this.handler.Models);
 		}
 	}

@@ -7,13 +7,13 @@ using System.Linq;
 /// </summary>
 public sealed class GroupFilter : IFrameFilter
 {
-	private bool state;
+	private bool defaultResult;
 
 	private List<FilterGroupBase<Connection>> groups;
 
-	public GroupFilter(bool state)
+	public GroupFilter(bool defaultResult)
 	{
-		this.state = state;
+		this.defaultResult = defaultResult;
 		this.groups = new List<FilterGroupBase<Connection>>();
 	}
 
@@ -27,7 +27,7 @@ public sealed class GroupFilter : IFrameFilter
 	{
 		if (connection == null)
 		{
-			return state;
+			return defaultResult;
 		}
 		foreach (FilterGroupBase<Connection> group in groups)
 		{
@@ -36,7 +36,7 @@ public sealed class GroupFilter : IFrameFilter
 				return group.MatchResult;
 			}
 		}
-		return state;
+		return defaultResult;
 	}
 
 	public bool HasGroups()

@@ -13,10 +13,10 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
     private readonly IPAddress ipaddr;
     private readonly String ipAddrString;
     private HashSet<ConnectionFlow> conversations;
-    private Int64 totalPacketsWritten;
-    private Int64 totalIpPayloadWritten;
-    private DateTime firstPacketRxTime;
-    private DateTime lastPacketRxTime;
+    private Int64 totalBytesSent;
+    private Int64 totalBytesReceived;
+    private DateTime firstSeen;
+    private DateTime lastSeen;
     private Int64[] hopLimits;
     private Dictionary<UInt16, Int32> initialWindows;
     private HashSet<UInt16> tcpServerPorts;
@@ -29,8 +29,8 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
         this.ipAddrString = ip.ToString();
         // First-seen starts at MaxValue and last-seen at MinValue, so the first timestamp recorded
         // replaces both.
-        this.firstPacketRxTime = DateTime.MaxValue;
-        this.lastPacketRxTime = DateTime.MinValue;
+        this.firstSeen = DateTime.MaxValue;
+        this.lastSeen = DateTime.MinValue;
         this.hopLimits = null;
         this.initialWindows = null;
         this.tcpServerPorts = null;
@@ -54,19 +54,19 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
     }
 
     public Int64 GetOutboundBytes() {
-        return this.totalPacketsWritten;
+        return this.totalBytesSent;
     }
 
     public Int64 GetInboundBytes() {
-        return this.totalIpPayloadWritten;
+        return this.totalBytesReceived;
     }
 
     public DateTime GetFirstSeen() {
-        return this.firstPacketRxTime;
+        return this.firstSeen;
     }
 
     public DateTime GetLastSeen() {
-        return this.lastPacketRxTime;
+        return this.lastSeen;
     }
 
     public String GetLabel() {
@@ -87,12 +87,12 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
             throw new Exception(StringResources.Lookup(520814563) + this.ipAddrString + StringResources.Lookup(520808283) + other.ipAddrString);
         }
 
-        if (this.firstPacketRxTime > other.firstPacketRxTime) {
-            this.firstPacketRxTime = other.firstPacketRxTime;
+        if (this.firstSeen > other.firstSeen) {
+            this.firstSeen = other.firstSeen;
         }
 
-        if (this.lastPacketRxTime < other.lastPacketRxTime) {
-            this.lastPacketRxTime = other.lastPacketRxTime;
+        if (this.lastSeen < other.lastSeen) {
+            this.lastSeen = other.lastSeen;
         }
 
         // Collections are created even when the other profile has none, so after a merge they are
@@ -102,15 +102,15 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
         }
 
         if (null != other.conversations) {
-            foreach (ConnectionFlow cc in other.conversations) {
-                this.conversations.Add(cc);
+            foreach (ConnectionFlow conversation in other.conversations) {
+                this.conversations.Add(conversation);
             }
         }
 
         // Byte counters add with no overflow check. Merging the same profile twice counts its
         // bytes twice, although the conversation set ignores duplicates.
-        this.totalPacketsWritten += other.totalPacketsWritten;
-        this.totalIpPayloadWritten += other.totalIpPayloadWritten;
+        this.totalBytesSent += other.totalBytesSent;
+        this.totalBytesReceived += other.totalBytesReceived;
 
         if (null == this.hopLimits) {
             // One counter per possible value of the 8-bit hop-limit field, index 0 to 255.
@@ -266,13 +266,13 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
     /// Returns the sorted listening ports for TCP or UDP, each optionally followed by the OS most
     /// often seen on clients of that port. Any other protocol, or no ports, gives an empty string.
     /// </summary>
-    public String FormatPorts(Connection.TransportProtocol tp, Boolean displayOsInfo) {
+    public String FormatPorts(Connection.TransportProtocol protocol, Boolean displayOsInfo) {
         StringBuilder sb = new StringBuilder();
 
         HashSet<UInt16> portsListenedTo;
-        if (tp == Connection.TransportProtocol.TCP) {
+        if (protocol == Connection.TransportProtocol.TCP) {
             portsListenedTo = this.tcpServerPorts;
-        } else if (tp == Connection.TransportProtocol.UDP) {
+        } else if (protocol == Connection.TransportProtocol.UDP) {
             portsListenedTo = this.udpServerPorts;
         } else {
             return String.Empty;
@@ -287,30 +287,30 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
         if (displayOsInfo && null != this.conversations) {
             // build list of os versions used to access each port
             Dictionary<UInt16, Dictionary<String, Int32>> osCountPerPort = new Dictionary<ushort, Dictionary<String, Int32>>();
-            foreach (ConnectionFlow cc in this.conversations) {
+            foreach (ConnectionFlow conversation in this.conversations) {
                 UInt16? portAccessed = null;
                 // The port counts only when this host is the endpoint that owns a known listening
                 // port. Conversations where it is only the client are skipped.
-                if (cc.GetEndpoints().GetLowerEndpoint().Address.Equals(this.ipaddr)
-                    && portsListenedTo.Contains((UInt16)cc.GetEndpoints().GetLowerEndpoint().Port)) {
-                    portAccessed = (UInt16)cc.GetEndpoints().GetLowerEndpoint().Port;
-                } else if (cc.GetEndpoints().GetUpperEndpoint().Address.Equals(this.ipaddr)
-                    && portsListenedTo.Contains((UInt16)cc.GetEndpoints().GetUpperEndpoint().Port)) {
-                    portAccessed = (UInt16)cc.GetEndpoints().GetUpperEndpoint().Port;
+                if (conversation.GetEndpoints().GetLowerEndpoint().Address.Equals(this.ipaddr)
+                    && portsListenedTo.Contains((UInt16)conversation.GetEndpoints().GetLowerEndpoint().Port)) {
+                    portAccessed = (UInt16)conversation.GetEndpoints().GetLowerEndpoint().Port;
+                } else if (conversation.GetEndpoints().GetUpperEndpoint().Address.Equals(this.ipaddr)
+                    && portsListenedTo.Contains((UInt16)conversation.GetEndpoints().GetUpperEndpoint().Port)) {
+                    portAccessed = (UInt16)conversation.GetEndpoints().GetUpperEndpoint().Port;
                 }
 
                 if (null == portAccessed) {
                     continue;
                 }
 
-                Tuple<String, Double> oss = cc.GetHandler().ComputeBestMatch();
+                Tuple<String, Double> bestMatch = conversation.GetHandler().ComputeBestMatch();
                 // Fingerprints that are missing, or whose second value is at or above this
                 // threshold, are left out of the OS vote.
-                if (null == oss || oss.Item2 >= 7.6) {
+                if (null == bestMatch || bestMatch.Item2 >= 7.6) {
                     continue;
                 }
 
-                String safeOsString = oss.Item1;
+                String safeOsString = bestMatch.Item1;
                 if (!osCountPerPort.ContainsKey(portAccessed.Value)) {
                     osCountPerPort.Add(portAccessed.Value, new Dictionary<String, Int32>());
                 }
@@ -367,23 +367,23 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
     /// window and listening-port data. Payload packets update conversations, byte totals and the
     /// hop-limit histogram.
     /// </summary>
-    public void RecordPacket(CapturedPacket cs, ConnectionFlow cc) {
-        if (cs.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
-            if (cs.GetFrame().GetTimestamp() < this.firstPacketRxTime) {
-                this.firstPacketRxTime = cs.GetFrame().GetTimestamp();
+    public void RecordPacket(CapturedPacket packet, ConnectionFlow flow) {
+        if (packet.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
+            if (packet.GetFrame().GetTimestamp() < this.firstSeen) {
+                this.firstSeen = packet.GetFrame().GetTimestamp();
             }
 
-            if (cs.GetFrame().GetTimestamp() > this.lastPacketRxTime) {
-                this.lastPacketRxTime = cs.GetFrame().GetTimestamp();
+            if (packet.GetFrame().GetTimestamp() > this.lastSeen) {
+                this.lastSeen = packet.GetFrame().GetTimestamp();
             }
         }
 
         // UDP server guess, made only when the flow's packet count is exactly 2, the flow's client
         // is another host, and this host sent the packet.
-        if (cc.GetEndpoints().GetProtocol() == Connection.TransportProtocol.UDP && cc.GetPacketCount() == 2 && null != cc.GetSourceEndpoint()) {
-            if (!cc.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
-                if (cs.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
-                    UInt16 localPort = (UInt16)cs.GetSourceEndpoint().Port;
+        if (flow.GetEndpoints().GetProtocol() == Connection.TransportProtocol.UDP && flow.GetPacketCount() == 2 && null != flow.GetSourceEndpoint()) {
+            if (!flow.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
+                if (packet.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
+                    UInt16 localPort = (UInt16)packet.GetSourceEndpoint().Port;
 
                     // Seen once before as a candidate, so the port is now promoted to a listening
                     // port.
@@ -394,7 +394,7 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
                         }
 
                         this.udpServerPorts.Add(localPort);
-                    } else if (localPort < cs.GetDestinationEndpoint().Port) {
+                    } else if (localPort < packet.GetDestinationEndpoint().Port) {
                         if (null == this.udpServerPorts) {
                             this.udpServerPorts = new HashSet<ushort>();
                         }
@@ -415,12 +415,12 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
             }
         }
 
-        if (cs.GetPayloadLength() == 0) {
+        if (packet.GetPayloadLength() == 0) {
             // Only a packet of a TCP flow that has carried no payload yet is checked as a possible
             // opening SYN.
-            if (cc.GetByteCount() == 0 && cc.GetEndpoints().GetProtocol() == Connection.TransportProtocol.TCP) {
-                if (cs.GetSourceEndpoint().Address.Equals(this.ipaddr) && cs.GetTcpPacket() is PacketParser.Packets.TcpPacket) {
-                    PacketParser.Packets.TcpPacket possibleSyn = cs.GetTcpPacket() as PacketParser.Packets.TcpPacket;
+            if (flow.GetByteCount() == 0 && flow.GetEndpoints().GetProtocol() == Connection.TransportProtocol.TCP) {
+                if (packet.GetSourceEndpoint().Address.Equals(this.ipaddr) && packet.GetTcpPacket() is PacketParser.Packets.TcpPacket) {
+                    PacketParser.Packets.TcpPacket possibleSyn = packet.GetTcpPacket();
                     if (possibleSyn.FlagBits.Synchronize) {
                         if (null == this.initialWindows) {
                             this.initialWindows = new Dictionary<ushort, int>();
@@ -434,7 +434,7 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
 
                         // A SYN+ACK from this host to another host marks its source port as a
                         // listening TCP port.
-                        if (possibleSyn.FlagBits.Acknowledgement && cc.GetSourceEndpoint() != null && !cc.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
+                        if (possibleSyn.FlagBits.Acknowledgement && flow.GetSourceEndpoint() != null && !flow.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
                             if (null == this.tcpServerPorts) {
                                 this.tcpServerPorts = new HashSet<ushort>();
                             }
@@ -451,20 +451,20 @@ public sealed class HostProfile : IEquatable<HostProfile>, IEqualityComparer<Hos
                 this.conversations = new HashSet<ConnectionFlow>();
             }
 
-            if (!this.conversations.Contains(cc)) {
-                this.conversations.Add(cc);
+            if (!this.conversations.Contains(flow)) {
+                this.conversations.Add(flow);
             }
 
-            if (cs.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
-                this.totalPacketsWritten += cs.GetPayloadLength();
+            if (packet.GetSourceEndpoint().Address.Equals(this.ipaddr)) {
+                this.totalBytesSent += packet.GetPayloadLength();
                 if (null == this.hopLimits) {
                     this.hopLimits = new Int64[256];
                 }
 
                 // The hop limit is a byte, so it always indexes within the 256 slots.
-                this.hopLimits[cs.GetIpPacket().HopLimit]++;
-            } else if (cs.GetDestinationEndpoint().Address.Equals(this.ipaddr)) {
-                this.totalIpPayloadWritten += cs.GetPayloadLength();
+                this.hopLimits[packet.GetIpPacket().HopLimit]++;
+            } else if (packet.GetDestinationEndpoint().Address.Equals(this.ipaddr)) {
+                this.totalBytesReceived += packet.GetPayloadLength();
             }
         }
     }

@@ -23,38 +23,38 @@ internal sealed class HostTable {
     /// <summary>
     /// Every packet is recorded for both of its endpoints.
     /// </summary>
-    public void AddPacket(CapturedPacket cs, ConnectionFlow cc) {
-        AddPacket(cs, cc, cs.GetConnection().GetLowerEndpoint().Address);
-        AddPacket(cs, cc, cs.GetConnection().GetUpperEndpoint().Address);
+    public void AddPacket(CapturedPacket packet, ConnectionFlow flow) {
+        AddPacket(packet, flow, packet.GetConnection().GetLowerEndpoint().Address);
+        AddPacket(packet, flow, packet.GetConnection().GetUpperEndpoint().Address);
     }
 
-    private void AddPacket(CapturedPacket cs, ConnectionFlow cc, IPAddress ip) {
-        HostProfile hs = null;
+    private void AddPacket(CapturedPacket packet, ConnectionFlow flow, IPAddress ip) {
+        HostProfile host = null;
 
         String ipString = ip.ToString();
 
         // The permanent list is checked first, so an address lives in only one of the two lists at
         // a time.
         if (hostList.ContainsKey(ipString)) {
-            hs = hostList[ipString];
+            host = hostList[ipString];
         } else if (hostListEphemeral.ContainsKey(ipString)) {
-            hs = hostListEphemeral[ipString];
+            host = hostListEphemeral[ipString];
 
             // if the packet carries payload sent from this address, move the entry to the stable list
-            if (cs.GetPayloadLength() > 0 && cs.GetSourceEndpoint().Address.Equals(ip)) {
+            if (packet.GetPayloadLength() > 0 && packet.GetSourceEndpoint().Address.Equals(ip)) {
                 this.hostListEphemeral.Remove(ipString);
-                this.hostList.Add(ipString, hs);
+                this.hostList.Add(ipString, host);
             }
         } else {
-            hs = new HostProfile(ip);
+            host = new HostProfile(ip);
 
-            if (cs.GetPayloadLength() > 0 && cs.GetSourceEndpoint().Address.Equals(ip)) {
-                this.hostList.Add(ipString, hs);
+            if (packet.GetPayloadLength() > 0 && packet.GetSourceEndpoint().Address.Equals(ip)) {
+                this.hostList.Add(ipString, host);
             } else {
-                this.hostListEphemeral.Add(ipString, hs);
+                this.hostListEphemeral.Add(ipString, host);
             }
         }
 
-        hs.RecordPacket(cs, cc);
+        host.RecordPacket(packet, flow);
     }
 }

@@ -9,53 +9,53 @@ using PacketParser;
 /// This is an implementation of IPopularityList that is based on
 /// cache library in the .NET Framework, named System.Runtime.Caching
 /// </summary>
-/// <typeparam name="T0">Type of object to use as lookup key</typeparam>
-/// <typeparam name="T1">Type of object that is the values in the collection</typeparam>
-internal sealed class MemoryCacheList<T0, T1> : IPopularityList<T0, T1> {
+/// <typeparam name="TKey">Type of object to use as lookup key</typeparam>
+/// <typeparam name="TValue">Type of object that is the values in the collection</typeparam>
+internal sealed class MemoryCacheList<TKey, TValue> : IPopularityList<TKey, TValue> {
 
-    private PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler popularityLost;
+    private PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler popularityLost;
     private System.Runtime.Caching.MemoryCache cache;
-    private DateTimeOffset cacheItemPolicy;
+    private DateTimeOffset absoluteExpiration;
     private int count;
     private string prefix;
 
-    public MemoryCacheList(DateTimeOffset cacheItemPolicy, string prefix) {
+    public MemoryCacheList(DateTimeOffset absoluteExpiration, string prefix) {
         this.cache = MemoryCache.Default;
-        this.cacheItemPolicy = cacheItemPolicy;
+        this.absoluteExpiration = absoluteExpiration;
         this.prefix = prefix;
         this.count = 0;
     }
 
-    public event PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler PopularityLost {
+    public event PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler PopularityLost {
         // Lock-free subscription: retry the compare-and-swap until no other thread has changed the
         // handler in between.
         add {
-            PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler originalValue = this.popularityLost;
-            PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler comparand;
-            PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler desiredTarget;
+            PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler originalValue = this.popularityLost;
+            PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler comparand;
+            PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler desiredTarget;
             do {
                 comparand = originalValue;
-                desiredTarget = (PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler)Delegate.Combine(comparand, value);
+                desiredTarget = (PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler)Delegate.Combine(comparand, value);
                 originalValue = Interlocked.CompareExchange(ref this.popularityLost, desiredTarget, comparand);
             } while (!ReferenceEquals(originalValue, comparand));
         }
 
         remove {
-            PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler originalValue = this.popularityLost;
-            PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler comparand;
-            PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler desiredTarget;
+            PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler originalValue = this.popularityLost;
+            PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler comparand;
+            PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler desiredTarget;
             do {
                 comparand = originalValue;
-                desiredTarget = (PacketParser.PopularityList<T0, T1>.PopularityLostEventHandler)Delegate.Remove(comparand, value);
+                desiredTarget = (PacketParser.PopularityList<TKey, TValue>.PopularityLostEventHandler)Delegate.Remove(comparand, value);
                 originalValue = Interlocked.CompareExchange(ref this.popularityLost, desiredTarget, comparand);
             } while (!ReferenceEquals(originalValue, comparand));
         }
     }
 
-    public T1 this[T0 key] {
+    public TValue this[TKey key] {
         get {
-            // Returns default(T1) when the key is missing or has expired.
-            return (T1)cache.Get(PrefixKey(key), null);
+            // Returns default(TValue) when the key is missing or has expired.
+            return (TValue)cache.Get(PrefixKey(key), null);
         }
 
         set {
@@ -73,22 +73,22 @@ internal sealed class MemoryCacheList<T0, T1> : IPopularityList<T0, T1> {
         }
     }
 
-    public void Add(T0 key, T1 value) {
+    public void Add(TKey key, TValue value) {
         lock (this.cache) {
             // MemoryCache.Add returns false when the key already exists, so the count rises only
             // for new entries.
-            if (cache.Add(PrefixKey(key), value, new CacheItemPolicy { AbsoluteExpiration = this.cacheItemPolicy, RemovedCallback = CountRemoval }, null)) {
+            if (cache.Add(PrefixKey(key), value, new CacheItemPolicy { AbsoluteExpiration = this.absoluteExpiration, RemovedCallback = CountRemoval }, null)) {
                 this.count++;
             }
         }
     }
 
-    public bool ContainsKey(T0 key) {
+    public bool ContainsKey(TKey key) {
         // A stored null value reads as absent.
         return (null != this.cache.Get(PrefixKey(key), null));
     }
 
-    public void Remove(T0 key) {
+    public void Remove(TKey key) {
         lock (this.cache) {
             if (this.cache.Remove(PrefixKey(key), null) != null) {
                 this.count--;
@@ -108,12 +108,12 @@ internal sealed class MemoryCacheList<T0, T1> : IPopularityList<T0, T1> {
         }
     }
 
-    private String PrefixKey(T0 key) {
+    private String PrefixKey(TKey key) {
         // A null key throws here.
         return prefix + key.ToString();
     }
 
-    public IEnumerable<T1> GetValueEnumerator() {
+    public IEnumerable<TValue> GetValueEnumerator() {
         throw new NotSupportedException();
     }
 }

@@ -9,17 +9,17 @@ using ProtocolIdentification.AttributeMeters;
 /// </summary>
 internal sealed partial class ProtocolScorer : ProtocolBase
 {
-    internal ProtocolScorer(ConnectionFlow samples, int sampleSize, ICollection<IAttributeMeter> availableMeters, ICollection<ProtocolModel> protocolSet,
-                           IDictionary<string, int> modelWeights)
+    internal ProtocolScorer(ConnectionFlow flow, int sampleSize, ICollection<IAttributeMeter> availableMeters, ICollection<ProtocolModel> protocolModels,
+                           IDictionary<string, int> meterWeights)
     {
-        this.samples = samples;
+        this.flow = flow;
         loadedSize = 0;
         this.sampleSize = sampleSize;
         meters = availableMeters;
-        models = protocolSet;
+        models = protocolModels;
         meterProtocolErrorAccumulator = new Dictionary<string, Dictionary<string, ProtocolScore>>();
         ourResult = null;
-        usageModels = modelWeights;
+        this.meterWeights = meterWeights;
     }
 
     public ICollection<IAttributeMeter> Meters
@@ -36,29 +36,29 @@ internal sealed partial class ProtocolScorer : ProtocolBase
     /// Assesses a packet against the accumulators, passing the packet to the various meters provided in the constructor and
     /// the protocol models.
     /// </summary>
-    /// <param name="scanTarget"></param>
-    public void HandlePacket(CapturedPacket scanTarget)
+    /// <param name="packet"></param>
+    public void HandlePacket(CapturedPacket packet)
     {
         // Only packets with payload count toward the sample, and once sampleSize packets have been
         // taken later packets are ignored.
-        if ((scanTarget.GetPayloadLength() > 0) && (loadedSize < sampleSize))
+        if ((packet.GetPayloadLength() > 0) && (loadedSize < sampleSize))
         {
             AttributeFingerprintHandler.PacketDirection pktDir;
             // Without an endpoint comparer the direction cannot be decided, so meters receive
             // Unknown.
-            if (samples.GetEndpoints() == null)
+            if (flow.GetEndpoints() == null)
                 pktDir = AttributeFingerprintHandler.PacketDirection.Unknown;
             else
-                pktDir = (samples.GetEndpoints().Equals(samples.GetSourceEndpoint(), scanTarget.GetSourceEndpoint()))
+                pktDir = (flow.GetEndpoints().Equals(flow.GetSourceEndpoint(), packet.GetSourceEndpoint()))
                                 ? AttributeFingerprintHandler.PacketDirection.ClientToServer : AttributeFingerprintHandler.PacketDirection.ServerToClient;
-            Dictionary<string, int[]> meterscores = new Dictionary<string, int[]>();
+            Dictionary<string, int[]> measurements = new Dictionary<string, int[]>();
             foreach (IAttributeMeter meter in meters)
             {
                 // loadedSize is passed as the packet's position within the sample, counting only
                 // packets with payload.
-                int[] values = meter.GetMeasurements(scanTarget.GetParsedFrame().Data, scanTarget.GetPayloadOffset(), scanTarget.GetPayloadLength(),
-                                                     scanTarget.GetParsedFrame().Timestamp, pktDir, loadedSize).ToArray();
-                meterscores.Add(meter.AttributeName, values);
+                int[] values = meter.GetMeasurements(packet.GetParsedFrame().Data, packet.GetPayloadOffset(), packet.GetPayloadLength(),
+                                                     packet.GetParsedFrame().Timestamp, pktDir, loadedSize).ToArray();
+                measurements.Add(meter.AttributeName, values);
             }
             // The accumulator is shared, so updates are serialised; measurements are taken outside
             // the lock to keep it short.
@@ -79,21 +79,21 @@ internal sealed partial class ProtocolScorer : ProtocolBase
                     {
                         // The indexer throws if a model's fingerprint names a meter that is not in
                         // the meters collection.
-                        int[] values = meterscores[fingerprint.AttributeMeterName];
+                        int[] values = measurements[fingerprint.AttributeMeterName];
                         // Meters that return no values leave the score for that attribute
                         // untouched, so it does not count toward the average.
                         if (values.Length > 0)
                         {
-                            ProtocolScore effMeter;
+                            ProtocolScore score;
                             if (meterErrors.ContainsKey(fingerprint.AttributeMeterName))
-                                effMeter = meterErrors[fingerprint.AttributeMeterName];
+                                score = meterErrors[fingerprint.AttributeMeterName];
                             else
-                                effMeter = new ProtocolScore();
-                            effMeter.EntropySum += fingerprint.GetTotalEntropyForMeasurements(values);
-                            effMeter.Count += values.Length;
+                                score = new ProtocolScore();
+                            score.EntropySum += fingerprint.GetTotalEntropyForMeasurements(values);
+                            score.Count += values.Length;
                             // ProtocolScore is a struct, so the changed copy must be written back
                             // or the update would be lost.
-                            meterErrors[fingerprint.AttributeMeterName] = effMeter;
+                            meterErrors[fingerprint.AttributeMeterName] = score;
                         }
                     }
                 }
@@ -125,20 +125,20 @@ internal sealed partial class ProtocolScorer : ProtocolBase
         {
             //first, obtain totalentropy
             double totalError = 0;
-            int totalpopulation = 0;
-            foreach (KeyValuePair<string, ProtocolScore> effMeter in meterProtocolErrorAccumulator[protocol])
+            int totalWeight = 0;
+            foreach (KeyValuePair<string, ProtocolScore> score in meterProtocolErrorAccumulator[protocol])
             {
-                int modelWeight = 0;
-                if (usageModels.ContainsKey(effMeter.Key))
-                    modelWeight = usageModels[effMeter.Key];
+                int meterWeight = 0;
+                if (meterWeights.ContainsKey(score.Key))
+                    meterWeight = meterWeights[score.Key];
                 // Each attribute's average entropy is weighted. With weights 2 and 1 and averages
                 // 0.3 and 0.6, the total is (0.6 + 0.6) / 3 = 0.4.
-                totalError += modelWeight * effMeter.Value.AverageEntropy;
-                totalpopulation += modelWeight;
+                totalError += meterWeight * score.Value.AverageEntropy;
+                totalWeight += meterWeight;
             }
             // If no attribute has a weight, this divides zero by zero and gives NaN. NaN never
             // compares as less than minErr, so that protocol is never chosen.
-            totalError /= totalpopulation;
+            totalError /= totalWeight;
             if (totalError < minErr)
             {
                 minProtocol = protocol;
@@ -165,10 +165,10 @@ internal sealed partial class ProtocolScorer : ProtocolBase
 
     private int loadedSize;
     private int sampleSize;
-    private ConnectionFlow samples;
+    private ConnectionFlow flow;
     private ICollection<IAttributeMeter> meters;
     private ICollection<ProtocolModel> models;
     private Tuple<string, double> ourResult;
     private Dictionary<string, Dictionary<string, ProtocolScore>> meterProtocolErrorAccumulator;
-    private IDictionary<string, int> usageModels;
+    private IDictionary<string, int> meterWeights;
 }

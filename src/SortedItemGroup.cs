@@ -3,16 +3,16 @@ using System.Collections.Generic;
 /// <summary>
 /// A sorted set of items; a filter returns this group's match result for every item the set contains.
 /// </summary>
-internal sealed class SortedItemGroup<T0> : FilterGroupBase<T0>
+internal sealed class SortedItemGroup<T> : FilterGroupBase<T>
 {
 	private bool discardNonListed;
 
-	private SortedSet<T0> tuples;
+	private SortedSet<T> items;
 
 	internal SortedItemGroup(bool discardNonListed)
 	{
 		this.discardNonListed = discardNonListed;
-		this.tuples = new SortedSet<T0>();
+		this.items = new SortedSet<T>();
 	}
 
 	public override bool MatchResult
@@ -20,19 +20,19 @@ internal sealed class SortedItemGroup<T0> : FilterGroupBase<T0>
 		get { return discardNonListed; }
 	}
 
-	public override SortedSet<T0> Items
+	public override SortedSet<T> Items
 	{
-		get { return tuples; }
+		get { return items; }
 	}
 
-	internal void AddItem(T0 item)
+	internal void AddItem(T item)
 	{
-		this.tuples.Add(item);
+		this.items.Add(item);
 	}
 
-	internal void AddItems(ICollection<T0> items)
+	internal void AddItems(ICollection<T> items)
 	{
-		foreach (T0 item in items)
+		foreach (T item in items)
 		{
 			AddItem(item);
 		}
