@@ -209,17 +209,17 @@ internal sealed class BinaryHelpers
             while (queue.Count > 0 && (keepReading == null || keepReading()))
             {
                 PacketPipeline reader = null;
-                CapturedPacket merged = null;
+                CapturedPacket chunk = null;
 
                 try
                 {
                     reader = queue.Dequeue();
-                    var first = reader.ReadNextInOrder();
+                    var packet = reader.ReadNextInOrder();
                     // A finished pipeline is not queued again.
-                    if (first != null)
+                    if (packet != null)
                     {
                         // One chunk per packet, its payload cut to maxLength.
-                        merged = first.GetPayloadLength() > maxLength ? first.CutPayload(maxLength) : first;
+                        chunk = packet.GetPayloadLength() > maxLength ? packet.CutPayload(maxLength) : packet;
 
                         // Puts the reader back in the queue after every chunk, so readers take
                         // turns according to the queue's ordering.
@@ -228,15 +228,15 @@ internal sealed class BinaryHelpers
                 }
                 catch (Exception ex)
                 {
-                    merged = null;
+                    chunk = null;
                     // If Dequeue itself threw, reader is still null and building this message
                     // throws a NullReferenceException.
                     Trace.TraceError("Error reading a packet: " + ex.ToString() + " at " + ex.StackTrace.ToString() + ", was " + reader.ToString());
                 }
 
-                if (merged != null)
+                if (chunk != null)
                 {
-                    yield return merged;
+                    yield return chunk;
                 }
             }
         }

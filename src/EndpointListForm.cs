@@ -112,7 +112,7 @@ public sealed class EndpointListForm : Form
 	/// Rebuilds Connections from scratch on every call, so the result always reflects only the
 	/// latest text or file.
 	/// </summary>
-	private void parseInput(TextReader tr, bool loadFileIntoText)
+	private void parseInput(TextReader reader, bool loadFileIntoText)
 	{
 		Cursor = Cursors.WaitCursor;
 		if (txtInput.ForeColor != Color.Black)
@@ -132,92 +132,85 @@ public sealed class EndpointListForm : Form
 		string text;
 		Connection connection = null;
 		StringBuilder stringBuilder = new StringBuilder();
-		while ((text = tr.ReadLine()) != null)
+		while ((text = reader.ReadLine()) != null)
 		{
 			if (loadFileIntoText)
 			{
 				stringBuilder.AppendLine(text);
 			}
-			IPEndPoint iPEndPoint = null;
-			IPEndPoint iPEndPoint2 = null;
+			IPEndPoint source = null;
+			IPEndPoint destination = null;
 			Connection.TransportProtocol transportProto = Connection.TransportProtocol.None;
 			// Patterns are tried in list order and the first one that yields two endpoints wins,
 			// so more specific patterns must stay ahead of the looser ones.
-			List<Regex> list2 = new List<Regex>();
-			Regex regex = new Regex("(?<ip1>\\d+\\.\\d+\\.\\d+\\.\\d+):(?<port1>\\d+) *(?<dir>->|<->) *(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+):(?<port2>\\d+)");
-			list2.Add(regex);
-			Regex regex2 = new Regex("(?<ip1>\\d+\\.\\d+\\.\\d+\\.\\d+) +(?<port1>\\d+) *(?<dir>->|<->) *(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+) +(?<port2>\\d+)");
-			list2.Add(regex2);
+			List<Regex> patterns = new List<Regex>();
+			patterns.Add(new Regex("(?<ip1>\\d+\\.\\d+\\.\\d+\\.\\d+):(?<port1>\\d+) *(?<dir>->|<->) *(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+):(?<port2>\\d+)"));
+			patterns.Add(new Regex("(?<ip1>\\d+\\.\\d+\\.\\d+\\.\\d+) +(?<port1>\\d+) *(?<dir>->|<->) *(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+) +(?<port2>\\d+)"));
 			// This loose pattern makes the direction arrow optional and accepts anything between
 			// the endpoints, so it also matches "a.b.c.d:p ... a.b.c.d:p" lines that the stricter
 			// patterns missed.
-			Regex regex3 = new Regex("(?<ip1>\\d+\\.\\d+.\\d+.\\d+)[ :]+(?<port1>\\d+).*(?<dir>->|<->)? *(?<ip2>\\d+\\.\\d+.\\d+.\\d+)[ :]+(?<port2>\\d+).*");
-			list2.Add(regex3);
-			Regex regex4 = new Regex("^(?:Src-Addr|SrcAdd|CliAddr): *(?<ip1>\\d+\\.\\d+.\\d+.\\d+)[ :,;]+(?:Src-?Port|CliPort): *(?<port1>\\d+).*(?:Dst-Addr|DstAdd|SerAddr): *(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+)[ :,;]+(?:Dst-?Port|SerPort): *(?<port2>\\d+)");
-			list2.Add(regex4);
+			patterns.Add(new Regex("(?<ip1>\\d+\\.\\d+.\\d+.\\d+)[ :]+(?<port1>\\d+).*(?<dir>->|<->)? *(?<ip2>\\d+\\.\\d+.\\d+.\\d+)[ :]+(?<port2>\\d+).*"));
+			patterns.Add(new Regex("^(?:Src-Addr|SrcAdd|CliAddr): *(?<ip1>\\d+\\.\\d+.\\d+.\\d+)[ :,;]+(?:Src-?Port|CliPort): *(?<port1>\\d+).*(?:Dst-Addr|DstAdd|SerAddr): *(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+)[ :,;]+(?:Dst-?Port|SerPort): *(?<port2>\\d+)"));
 			// Accepts "-" as an address; IPAddress.TryParse rejects it, so such an endpoint is
 			// silently skipped and the line yields nothing unless other matches supply both ends.
-			Regex regex5 = new Regex("(?:Src-Addr|SrcAdd|CliAddr): *\\b(?<ip1>(\\d+\\.\\d+\\.\\d+\\.\\d+|-))\\b.*(?:Src-?Port|CliPort): *(?<port1>\\d+).*(?:Dst-Addr|DstAdd|SerAddr): *\\b(?<ip2>(\\d+\\.\\d+\\.\\d+\\.\\d+|-))\\b.*(?:Dst-?Port|SerPort): *(?<port2>\\d+)");
-			list2.Add(regex5);
+			patterns.Add(new Regex("(?:Src-Addr|SrcAdd|CliAddr): *\\b(?<ip1>(\\d+\\.\\d+\\.\\d+\\.\\d+|-))\\b.*(?:Src-?Port|CliPort): *(?<port1>\\d+).*(?:Dst-Addr|DstAdd|SerAddr): *\\b(?<ip2>(\\d+\\.\\d+\\.\\d+\\.\\d+|-))\\b.*(?:Dst-?Port|SerPort): *(?<port2>\\d+)"));
 			// The destination may be the literal "B" or "AN"; those fail TryParse, leaving the
 			// line without a second endpoint.
-			Regex regex6 = new Regex(";b[0-9a-z]{3}[;]+(?<ip1>\\d+\\.\\d+.\\d+.\\d+) *; *(?<port1>\\d+) *; *(?<ip2>\\d+\\.\\d+.\\d+.\\d+|B|AN) *; *(?<port2>\\d+) *;");
-			list2.Add(regex6);
-			Regex regex7 = new Regex("(?<ip1>\\d+\\.\\d+\\.\\d+\\.\\d+)\\t(?<port1>\\d+)\\t(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+)\\t(?<port2>\\d+)");
-			list2.Add(regex7);
-			foreach (Regex item in list2)
+			patterns.Add(new Regex(";b[0-9a-z]{3}[;]+(?<ip1>\\d+\\.\\d+.\\d+.\\d+) *; *(?<port1>\\d+) *; *(?<ip2>\\d+\\.\\d+.\\d+.\\d+|B|AN) *; *(?<port2>\\d+) *;"));
+			patterns.Add(new Regex("(?<ip1>\\d+\\.\\d+\\.\\d+\\.\\d+)\\t(?<port1>\\d+)\\t(?<ip2>\\d+\\.\\d+\\.\\d+\\.\\d+)\\t(?<port2>\\d+)"));
+			foreach (Regex pattern in patterns)
 			{
-				if (!item.IsMatch(text))
+				if (!pattern.IsMatch(text))
 				{
 					continue;
 				}
-				foreach (Match item2 in item.Matches(text))
+				foreach (Match match in pattern.Matches(text))
 				{
 					IPAddress address;
 					ushort port;
 					// The first valid endpoint found becomes the source and the second the
 					// destination; further matches on the same line are ignored once both are set.
-					if (System.Net.IPAddress.TryParse(item2.Groups["ip1"].Value, out address) && ushort.TryParse(item2.Groups["port1"].Value, out port))
+					if (System.Net.IPAddress.TryParse(match.Groups["ip1"].Value, out address) && ushort.TryParse(match.Groups["port1"].Value, out port))
 					{
-						if (iPEndPoint == null)
+						if (source == null)
 						{
-							iPEndPoint = new IPEndPoint(address, port);
+							source = new IPEndPoint(address, port);
 						}
-						else if (iPEndPoint2 == null)
+						else if (destination == null)
 						{
-							iPEndPoint2 = new IPEndPoint(address, port);
+							destination = new IPEndPoint(address, port);
 						}
 					}
-					if (System.Net.IPAddress.TryParse(item2.Groups["ip2"].Value, out address) && ushort.TryParse(item2.Groups["port2"].Value, out port))
+					if (System.Net.IPAddress.TryParse(match.Groups["ip2"].Value, out address) && ushort.TryParse(match.Groups["port2"].Value, out port))
 					{
-						if (iPEndPoint == null)
+						if (source == null)
 						{
-							iPEndPoint = new IPEndPoint(address, port);
+							source = new IPEndPoint(address, port);
 						}
-						else if (iPEndPoint2 == null)
+						else if (destination == null)
 						{
-							iPEndPoint2 = new IPEndPoint(address, port);
+							destination = new IPEndPoint(address, port);
 						}
 					}
 					// Groups that do not exist in the pattern return an empty Value, so these
 					// checks only set the protocol if such a named group is present.
-					if (item2.Groups["Protocol: 6"].Value.Equals("Protocol: 6", StringComparison.InvariantCultureIgnoreCase) || item2.Groups["Protocol: 6"].Value.Equals("ecp_pprtocol=tcp", StringComparison.InvariantCultureIgnoreCase))
+					if (match.Groups["Protocol: 6"].Value.Equals("Protocol: 6", StringComparison.InvariantCultureIgnoreCase) || match.Groups["Protocol: 6"].Value.Equals("ecp_pprtocol=tcp", StringComparison.InvariantCultureIgnoreCase))
 					{
 						transportProto = Connection.TransportProtocol.TCP;
 					}
-					else if (item2.Groups["ecp_pprtocol=udp"].Value.Equals("ecp_pprtocol=udp", StringComparison.InvariantCultureIgnoreCase) || item2.Groups["ecp_pprtocol=udp"].Value.Equals("Protocol: 17", StringComparison.InvariantCultureIgnoreCase))
+					else if (match.Groups["ecp_pprtocol=udp"].Value.Equals("ecp_pprtocol=udp", StringComparison.InvariantCultureIgnoreCase) || match.Groups["ecp_pprtocol=udp"].Value.Equals("Protocol: 17", StringComparison.InvariantCultureIgnoreCase))
 					{
 						transportProto = Connection.TransportProtocol.UDP;
 					}
 				}
-				if (iPEndPoint != null && iPEndPoint2 != null)
+				if (source != null && destination != null)
 				{
 					break;
 				}
 			}
 			Regex regexTcp = new Regex("tcp", RegexOptions.IgnoreCase);
 			Regex regexUdp = new Regex("udp", RegexOptions.IgnoreCase);
-			if (iPEndPoint != null && iPEndPoint2 != null)
+			if (source != null && destination != null)
 			{
 				if (transportProto == Connection.TransportProtocol.None)
 				{
@@ -230,11 +223,10 @@ public sealed class EndpointListForm : Form
 						transportProto = Connection.TransportProtocol.UDP;
 					}
 				}
-				Connection connection2 = new Connection(iPEndPoint, iPEndPoint2, transportProto);
-				connection = connection2;
-				list.Add(connection2);
+				connection = new Connection(source, destination, transportProto);
+				list.Add(connection);
 			}
-			else if (iPEndPoint == null && iPEndPoint2 == null && connection != null && connection.GetProtocol() == Connection.TransportProtocol.None)
+			else if (source == null && destination == null && connection != null && connection.GetProtocol() == Connection.TransportProtocol.None)
 			{
 				if (regexTcp.IsMatch(text))
 				{
@@ -246,14 +238,14 @@ public sealed class EndpointListForm : Form
 				}
 			}
 		}
-		tr.Close();
+		reader.Close();
 		// Connection's equality decides what counts as a duplicate here; the first occurrence is
 		// kept.
-		foreach (Connection item3 in list)
+		foreach (Connection parsed in list)
 		{
-			if (!Connections.Contains(item3))
+			if (!Connections.Contains(parsed))
 			{
-				Connections.Add(item3);
+				Connections.Add(parsed);
 			}
 		}
 		list.Clear();
@@ -265,13 +257,13 @@ public sealed class EndpointListForm : Form
 		lvwConnections.Items.Clear();
 		if (Connections.Count > 0)
 		{
-			foreach (Connection connection3 in Connections)
+			foreach (Connection listed in Connections)
 			{
-				ListViewItem listViewItem2 = lvwConnections.Items.Add(connection3.GetLowerEndpoint().Address.ToString());
-				listViewItem2.SubItems.Add(connection3.GetLowerEndpoint().Port.ToString());
-				listViewItem2.SubItems.Add(connection3.GetUpperEndpoint().Address.ToString());
-				listViewItem2.SubItems.Add(connection3.GetUpperEndpoint().Port.ToString());
-				listViewItem2.SubItems.Add(connection3.GetProtocol().ToString());
+				ListViewItem listViewItem = lvwConnections.Items.Add(listed.GetLowerEndpoint().Address.ToString());
+				listViewItem.SubItems.Add(listed.GetLowerEndpoint().Port.ToString());
+				listViewItem.SubItems.Add(listed.GetUpperEndpoint().Address.ToString());
+				listViewItem.SubItems.Add(listed.GetUpperEndpoint().Port.ToString());
+				listViewItem.SubItems.Add(listed.GetProtocol().ToString());
 			}
 		}
 		Cursor = Cursors.Default;
@@ -314,10 +306,10 @@ public sealed class EndpointListForm : Form
 	{
 		if (e.Data.GetDataPresent(DataFormats.FileDrop))
 		{
-			string[] array = (string[])e.Data.GetData(DataFormats.FileDrop);
-			if (array != null && array.Length > 0)
+			string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
+			if (files != null && files.Length > 0)
 			{
-				parseInput(array[0], true);
+				parseInput(files[0], true);
 			}
 		}
 	}

@@ -46,7 +46,7 @@ internal sealed class ImageResources {
     /// <summary>
     ///   Looks up a localized resource of type System.Drawing.Bitmap.
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmap1() {
+    internal static System.Drawing.Bitmap GetCross() {
         // Returns null if the named image is missing from the resources.
         object obj = GetResourceManager().GetObject("Cross", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
@@ -55,7 +55,7 @@ internal sealed class ImageResources {
     /// <summary>
     ///   Looks up a localized resource of type System.Drawing.Bitmap.
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmap2() {
+    internal static System.Drawing.Bitmap GetPowerOff32() {
         object obj = GetResourceManager().GetObject("Power_off_32", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -63,7 +63,7 @@ internal sealed class ImageResources {
     /// <summary>
     ///   Looks up a localized resource of type System.Drawing.Bitmap.
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmap3() {
+    internal static System.Drawing.Bitmap GetPowerOn32() {
         object obj = GetResourceManager().GetObject("Power_on_32", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -71,7 +71,7 @@ internal sealed class ImageResources {
     /// <summary>
     ///   Looks up a localized resource of type System.Drawing.Bitmap.
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmap4() {
+    internal static System.Drawing.Bitmap GetRightArrow() {
         object obj = GetResourceManager().GetObject("RightArrow", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }
@@ -79,7 +79,7 @@ internal sealed class ImageResources {
     /// <summary>
     ///   Looks up a localized resource of type System.Drawing.Bitmap.
     /// </summary>
-    internal static System.Drawing.Bitmap GetBitmap5() {
+    internal static System.Drawing.Bitmap GetWindowList() {
         object obj = GetResourceManager().GetObject("window-list", resourceCulture);
         return ((System.Drawing.Bitmap)(obj));
     }

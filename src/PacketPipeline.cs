@@ -85,15 +85,15 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
     /// <summary>
     /// Enqueues a single packet into frame-order.
     /// </summary>
-    /// <param name="Item"></param>
-    public void StoreOrdered(CapturedPacket Item)
+    /// <param name="item"></param>
+    public void StoreOrdered(CapturedPacket item)
     {
-        if (Item != null)
+        if (item != null)
         {
             // SortedList.Add throws on a duplicate key, so the same frame number must not be
             // stored twice.
-            orderedPackets.Add(Item.GetParsedFrame().FrameNumber, Item);
-            nextFrameNumber = Item.GetParsedFrame().FrameNumber;
+            orderedPackets.Add(item.GetParsedFrame().FrameNumber, item);
+            nextFrameNumber = item.GetParsedFrame().FrameNumber;
         }
     }
 
@@ -103,7 +103,7 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
     /// <returns></returns>
     public CapturedPacket ReadNextInOrder()
     {
-        CapturedPacket rtnValue;
+        CapturedPacket packet;
         // The loop keeps running after dispatch ends until both queues are empty, so packets
         // already parsed are still handed out before null signals the end.
         while (!consumerTask.IsCompleted || (readyPackets.Count > 0 || orderedPackets.Count > 0))
@@ -116,10 +116,10 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
             // the expected frame can be taken from the sorted list.
             if ((orderedPackets.Count > 0) && (orderedPackets.Keys[0] <= nextFrameNumber))
             {
-                rtnValue = orderedPackets[nextFrameNumber];
+                packet = orderedPackets[nextFrameNumber];
                 orderedPackets.Remove(nextFrameNumber);
                 nextFrameNumber++;
-                return rtnValue;
+                return packet;
             }
 
             if (readyPackets.Count == 0)
@@ -138,7 +138,7 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
             {
                 lock (readyPackets)
                 {
-                    rtnValue = readyPackets.Dequeue();
+                    packet = readyPackets.Dequeue();
                     // The count has just fallen below the 3000 limit the dispatch task waits on,
                     // so this wakes it to resume parsing.
                     if (readyPackets.Count == 2999)
@@ -148,10 +148,10 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
                 // Packets at or below the expected number go straight out. Once 3000 are held for
                 // reordering, packets are released as they arrive so the sorted list cannot grow
                 // without bound.
-                if (rtnValue.GetParsedFrame().FrameNumber <= nextFrameNumber || orderedPackets.Count >= 3000)
+                if (packet.GetParsedFrame().FrameNumber <= nextFrameNumber || orderedPackets.Count >= 3000)
                 {
                     nextFrameNumber++;
-                    return rtnValue;
+                    return packet;
                 }
 
                 // With group filtering, gaps in frame numbers are expected. Jumping the counter
@@ -159,10 +159,10 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
                 // out.
                 if ((filter != null) && filter.HasGroups())
                 {
-                    nextFrameNumber = rtnValue.GetParsedFrame().FrameNumber + 1;
-                    return rtnValue;
+                    nextFrameNumber = packet.GetParsedFrame().FrameNumber + 1;
+                    return packet;
                 }
-                orderedPackets.Add(rtnValue.GetParsedFrame().FrameNumber, rtnValue);
+                orderedPackets.Add(packet.GetParsedFrame().FrameNumber, packet);
             }
         }
 
@@ -260,17 +260,17 @@ public sealed partial class PacketPipeline : IComparable<PacketPipeline>, Captur
         }
     }
 
-    private void ConvertFrame(Frame2 basicItem)
+    private void ConvertFrame(Frame2 frame)
     {
-        PacketParser.Frame parsedFrame = new PacketParser.Frame(basicItem.GetData(), basicItem.GetTimestamp(),
-            PacketParser.Packets.PacketFactory.GetPacketType(basicItem.GetPacket().GetSource().DataLinkType), 
-            basicItem.GetPacket().GetIndex(), false, true);
-        CapturedPacket ourPacket = new CapturedPacket(basicItem, parsedFrame);
-        if (filter == null || filter.MatchesEndpoint(ourPacket.GetConnection()))
+        PacketParser.Frame parsedFrame = new PacketParser.Frame(frame.GetData(), frame.GetTimestamp(),
+            PacketParser.Packets.PacketFactory.GetPacketType(frame.GetPacket().GetSource().DataLinkType), 
+            frame.GetPacket().GetIndex(), false, true);
+        CapturedPacket packet = new CapturedPacket(frame, parsedFrame);
+        if (filter == null || filter.MatchesEndpoint(packet.GetConnection()))
         {
             lock (readyPackets)
             {
-                readyPackets.Enqueue(ourPacket);
+                readyPackets.Enqueue(packet);
                 // Only the move from empty to one item needs a pulse, because the reader waits
                 // only while the queue is empty.
                 if (readyPackets.Count == 1)

@@ -24,7 +24,7 @@ internal sealed class TimelineBitmap
 	/// pixel.
 	/// </summary>
 	internal TimelineBitmap(DateTime newTMin, DateTime newTMax, int newMaxWidth)
-		: this(newTMin, newTMax, newBitmapSize(newMaxWidth, 104857600))
+		: this(newTMin, newTMax, ComputeBitmapSize(newMaxWidth, 104857600))
 	{
 	}
 
@@ -75,25 +75,25 @@ internal sealed class TimelineBitmap
 
 	/// <summary>
 	/// Keeps a 512:16 (32:1) aspect ratio and shrinks only when the pixel budget is below 8192.
-	/// Example: maxSize 104857600, horizRes 10000 gives num 3495, so height is int(sqrt(3495/32)) =
-	/// 10 and width int(10.45*32) = 334.
+	/// Example: maxSize 104857600, horizRes 10000 gives pixelBudget 3495, so height is
+	/// int(sqrt(3495/32)) = 10 and width int(10.45*32) = 334.
 	/// </summary>
-	private static Size newBitmapSize(int horizRes, int maxSize)
+	private static Size ComputeBitmapSize(int horizRes, int maxSize)
 	{
 		if (horizRes < 1)
 		{
 			return new Size(1, 1);
 		}
-		int num = maxSize / (3 * horizRes);
-		int num2 = 512;
-		int num3 = 16;
-		int width = num2;
-		int height = num3;
-		if (num < num2 * num3)
+		int pixelBudget = maxSize / (3 * horizRes);
+		int maxWidth = 512;
+		int maxHeight = 16;
+		int width = maxWidth;
+		int height = maxHeight;
+		if (pixelBudget < maxWidth * maxHeight)
 		{
-			double num4 = (double)num2 / (double)num3;
-			width = (int)(Math.Sqrt((double)num / num4) * num4);
-			height = (int)Math.Sqrt((double)num / num4);
+			double aspectRatio = (double)maxWidth / maxHeight;
+			width = (int)(Math.Sqrt(pixelBudget / aspectRatio) * aspectRatio);
+			height = (int)Math.Sqrt(pixelBudget / aspectRatio);
 		}
 		return new Size(width, height);
 	}
@@ -114,33 +114,33 @@ internal sealed class TimelineBitmap
 		if (width > 0 && height > 0)
 		{
 			Bitmap bitmap = (Bitmap)bmp.Clone();
-			uint num = (uint)flow.GetEndpoints().GetHashCode();
+			uint argb = (uint)flow.GetEndpoints().GetHashCode();
 			// The low 24 bits of the connection hash choose the RGB color and 0x88 sets alpha, so
 			// the same connection always gets the same semi-transparent color.
-			num &= 0xFFFFFFu;
-			num |= 0x88000000u;
-			Color color = Color.FromArgb((int)num);
-			int innerX;
+			argb &= 0xFFFFFFu;
+			argb |= 0x88000000u;
+			Color color = Color.FromArgb((int)argb);
+			int startX;
 			if (flow.GetFirstSeen() < ZeroTime)
 			{
-				innerX = calculateRelativePosition(ZeroTime);
+				startX = calculateRelativePosition(ZeroTime);
 			}
 			else
 			{
-				innerX = calculateRelativePosition(flow.GetFirstSeen());
+				startX = calculateRelativePosition(flow.GetFirstSeen());
 			}
-			int num2;
+			int endX;
 			if (flow.GetLastSeen() > MaxTime)
 			{
-				num2 = calculateRelativePosition(MaxTime);
+				endX = calculateRelativePosition(MaxTime);
 			}
 			else
 			{
-				num2 = calculateRelativePosition(flow.GetLastSeen());
+				endX = calculateRelativePosition(flow.GetLastSeen());
 			}
 			// Positions before tMin are negative, so the band starts at column 0 at the earliest;
 			// the upper bound is checked against width.
-			for (int i = Math.Max(innerX, 0); i <= num2 && i < width; ++i)
+			for (int i = Math.Max(startX, 0); i <= endX && i < width; ++i)
 			{
 				for (int j = 0; j < height; ++j)
 				{

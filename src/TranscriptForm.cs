@@ -64,7 +64,7 @@ public sealed class TranscriptForm : Form
         this.InitializeComponent();
         // Applies the initial size value to the transcript font before anything is written into
         // the box.
-        this.FontSizeChanged(this, (EventArgs)null);
+        this.FontSizeChanged(this, null);
         this.txtPacketTranscript.Focus();
         this.Text = "Backup Details - " + origin.ToString();
         this.mainForm = main;
@@ -89,24 +89,10 @@ public sealed class TranscriptForm : Form
         {
             this.destinationEndPoint = this.flow.GetEndpoints().GetLowerEndpoint();
         }
-        Label sourceLabel = this.lblSourceValue;
-        string[] sourceParts = new string[5];
-        sourceParts[0] = this.sourceEndPoint.Address.ToString();
-        sourceParts[1] = ":";
-        sourceParts[2] = this.flow.GetEndpoints().GetProtocol().ToString();
-        sourceParts[3] = ":";
-        sourceParts[4] = this.sourceEndPoint.Port.ToString();
         // Label text is address:value:port, and the middle part comes from the same call for both
         // sides.
-        sourceLabel.Text = string.Concat(sourceParts);
-        Label destinationLabel = this.lblDestinationValue;
-        string[] destinationParts = new string[5];
-        destinationParts[0] = this.destinationEndPoint.Address.ToString();
-        destinationParts[1] = ":";
-        destinationParts[2] = this.flow.GetEndpoints().GetProtocol().ToString();
-        destinationParts[3] = ":";
-        destinationParts[4] = this.destinationEndPoint.Port.ToString();
-        destinationLabel.Text = string.Concat(destinationParts);
+        this.lblSourceValue.Text = this.sourceEndPoint.Address + ":" + this.flow.GetEndpoints().GetProtocol() + ":" + this.sourceEndPoint.Port;
+        this.lblDestinationValue.Text = this.destinationEndPoint.Address + ":" + this.flow.GetEndpoints().GetProtocol() + ":" + this.destinationEndPoint.Port;
         this.lblSourceMACValue.Text = this.flow.GetSourceMac().ToString();
         this.lblDestinationMACValue.Text = this.flow.GetDestinationMac().ToString();
         this.lblStartTimeValue.Text = this.flow.GetFirstSeen().ToString();
@@ -129,8 +115,7 @@ public sealed class TranscriptForm : Form
         Task.Factory.StartNew(() =>
         {
             CaptureFile2 previous = null;
-            MainForm host = main;
-            host.ExportFlowCapture(origin, (info) =>
+            main.ExportFlowCapture(origin, (info) =>
             {
                 // Each callback writes the item from the previous call, so one line always lags
                 // behind, and the last item received is never written.
@@ -147,15 +132,15 @@ public sealed class TranscriptForm : Form
                             this.txtPacketTranscript.AppendText(session.GetFileInfo().ToString() + " " + session.GetTotalLength() + " - Packet received from " + session.GetTimeStart());
                             this.txtPacketTranscript.AppendText(" and sent to " + session.GetTimeEnd() + " using port " + session.GetIndex() + Environment.NewLine);
                         }
-                    }, new object[] { });
+                    });
                 }
-            }, host.GetFlowCaptures(origin), true);
+            }, main.GetFlowCaptures(origin), true);
             // The last item, the flow's own capture, goes to the drag picture instead.
             CaptureFile2 flowCapture = previous;
             this.Invoke((Action)delegate
             {
                 this.picDragMe.Tag = flowCapture;
-                this.picDragMe.Image = (Image)ImageResources.GetBitmap4();
+                this.picDragMe.Image = ImageResources.GetRightArrow();
             });
         });
     }
@@ -277,17 +262,11 @@ public sealed class TranscriptForm : Form
         lblEncoding.TabIndex = 12;
         lblEncoding.Text = "Encoding:";
         nmiPreviewPacketCount.Location = new System.Drawing.Point(93, 97);
-        NumericUpDown previewCountMaximum = nmiPreviewPacketCount;
-        int[] bits1 = new int[4];
-        bits1[0] = int.MaxValue;
-        previewCountMaximum.Maximum = new decimal(bits1);
+        nmiPreviewPacketCount.Maximum = new decimal(new int[] { int.MaxValue, 0, 0, 0 });
         nmiPreviewPacketCount.Name = "nmiPreviewPacketCount";
         nmiPreviewPacketCount.Size = new System.Drawing.Size(95, 20);
         nmiPreviewPacketCount.TabIndex = 13;
-        NumericUpDown previewCountValue = nmiPreviewPacketCount;
-        int[] bits2 = new int[4];
-        bits2[0] = 100;
-        previewCountValue.Value = new decimal(bits2);
+        nmiPreviewPacketCount.Value = new decimal(new int[] { 100, 0, 0, 0 });
         nmiPreviewPacketCount.ValueChanged += new System.EventHandler(this.PreviewPacketCountChanged);
         nmiPreviewPacketCount.Click += new System.EventHandler(this.PreviewPacketCountClick);
         lblPreviewPackets.AutoSize = true;
@@ -311,7 +290,7 @@ public sealed class TranscriptForm : Form
         picDragMe.AccessibleDescription = "Resize";
         picDragMe.AccessibleRole = AccessibleRole.Grip;
         picDragMe.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Right)));
-        picDragMe.Image = (Image)ImageResources.GetBitmap3();
+        picDragMe.Image = ImageResources.GetPowerOn32();
         picDragMe.Location = new System.Drawing.Point(426, 10);
         picDragMe.Name = "picDragMe";
         picDragMe.Size = new System.Drawing.Size(60, 80);
@@ -353,21 +332,12 @@ public sealed class TranscriptForm : Form
         splitContainer.TabIndex = 18;
 
         nmeFontSize.Location = new System.Drawing.Point(366, 97);
-        NumericUpDown widthSelector = nmeFontSize;
-        int[] bitsX = new int[4];
-        bitsX[0] = 18;
-        widthSelector.Maximum = new decimal(bitsX);
-        NumericUpDown widthSelector1 = nmeFontSize;
-        bitsX = new int[4];
-        bitsX[0] = 3;
-        widthSelector1.Minimum = new decimal(bitsX);
+        nmeFontSize.Maximum = new decimal(new int[] { 18, 0, 0, 0 });
+        nmeFontSize.Minimum = new decimal(new int[] { 3, 0, 0, 0 });
         nmeFontSize.Name = "nmeFontSize";
         nmeFontSize.Size = new System.Drawing.Size(53, 20);
         nmeFontSize.TabIndex = 19;
-        NumericUpDown widthSelector2 = nmeFontSize;
-        bitsX = new int[4];
-        bitsX[0] = 8;
-        widthSelector2.Value = new decimal(bitsX);
+        nmeFontSize.Value = new decimal(new int[] { 8, 0, 0, 0 });
         nmeFontSize.ValueChanged += new System.EventHandler(this.FontSizeChanged);
         lblFontSize.AutoSize = true;
         lblFontSize.Location = new System.Drawing.Point(333, 99);
@@ -565,7 +535,7 @@ public sealed class TranscriptForm : Form
         // Searches up from the sender through its parents and falls back to picDragMe's Tag, so
         // file may still be null when passed on.
         BinaryHelpers.FindTagInControl<CaptureFile2>(sender as Control, out file, picDragMe.Tag as CaptureFile2);
-        this.mainForm.OpenCapture(file, (string)null);
+        this.mainForm.OpenCapture(file, null);
     }
 
     private void DragMeMouseEnter(object sender, EventArgs e)
@@ -573,7 +543,7 @@ public sealed class TranscriptForm : Form
         // The hover image is only shown while a capture file is attached.
         if (picDragMe.Tag != null)
         {
-            picDragMe.Image = (Image)ImageResources.GetBitmap5();
+            picDragMe.Image = ImageResources.GetWindowList();
         }
     }
 
@@ -581,11 +551,11 @@ public sealed class TranscriptForm : Form
     {
         if (picDragMe.Tag != null)
         {
-            picDragMe.Image = (Image)ImageResources.GetBitmap4();
+            picDragMe.Image = ImageResources.GetRightArrow();
         }
         else
         {
-            picDragMe.Image = (Image)ImageResources.GetBitmap3();
+            picDragMe.Image = ImageResources.GetPowerOn32();
         }
     }
 
