@@ -47,32 +47,32 @@ using System.Runtime.CompilerServices;
 		{
 			string address = this.lowerEndpoint.Address.ToString();
 			string otherAddress = otherFlowKey.lowerEndpoint.Address.ToString();
-			int num = address.CompareTo(otherAddress);
+			int comparison = address.CompareTo(otherAddress);
 			int result;
-			if (num != 0)
+			if (comparison != 0)
 			{
-				result = num;
+				result = comparison;
 			}
 			else
 			{
 				address = this.upperEndpoint.Address.ToString();
 				otherAddress = otherFlowKey.upperEndpoint.Address.ToString();
-				num = address.CompareTo(otherAddress);
-				if (num != 0)
+				comparison = address.CompareTo(otherAddress);
+				if (comparison != 0)
 				{
-					result = num;
+					result = comparison;
 				}
 				else
 				{
-					num = this.lowerEndpoint.Port.CompareTo(otherFlowKey.lowerEndpoint.Port);
-					if (num != 0)
+					comparison = this.lowerEndpoint.Port.CompareTo(otherFlowKey.lowerEndpoint.Port);
+					if (comparison != 0)
 					{
-						result = num;
+						result = comparison;
 					}
 					else
 					{
-						num = this.upperEndpoint.Port.CompareTo(otherFlowKey.upperEndpoint.Port);
-						result = ((num != 0) ? num : this.protocol.CompareTo(otherFlowKey.protocol));
+						comparison = this.upperEndpoint.Port.CompareTo(otherFlowKey.upperEndpoint.Port);
+						result = ((comparison != 0) ? comparison : this.protocol.CompareTo(otherFlowKey.protocol));
 					}
 				}
 			}
@@ -121,7 +121,7 @@ using System.Runtime.CompilerServices;
 		{
 			List<byte> xBytes = Connection.ToBytes(x);
 			List<byte> yBytes = Connection.ToBytes(y);
-			int num;
+			int xByte;
 			int result;
 			if (xBytes.Count != yBytes.Count)
 			{
@@ -131,10 +131,10 @@ using System.Runtime.CompilerServices;
 			{
 				for (int i = 0; i < xBytes.Count; i++)
 				{
-					num = xBytes[i];
-					if (num != yBytes[i])
+					xByte = xBytes[i];
+					if (xByte != yBytes[i])
 					{
-						result = num - yBytes[i];
+						result = xByte - yBytes[i];
 						return result;
 					}
 				}

@@ -8,7 +8,7 @@ public static class GuiExtensions
     /// <summary>
     /// Safe cross thread text box set function
     /// </summary>
-    public static void AppendTextSafely(this TextBox textBox, string text)
+    public static void SetTextSafely(this TextBox textBox, string text)
     {
         // Replaces the whole text rather than appending, and does nothing until the handle exists.
         if (textBox.IsHandleCreated)

@@ -10,7 +10,7 @@ public partial interface ProtocolBase
 	/// <summary>
 	/// ConnectionFlow calls this last, after updating its own counters and state.
 	/// </summary>
-	void HandlePacket(CapturedPacket tcpPacketIn);
+	void HandlePacket(CapturedPacket packet);
 
 	ICollection<IAttributeMeter> Meters { get; }
 

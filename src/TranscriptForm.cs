@@ -119,9 +119,9 @@ public sealed class TranscriptForm : Form
             {
                 // Each callback writes the item from the previous call, so one line always lags
                 // behind, and the last item received is never written.
-                CaptureFile2 session = previous;
+                CaptureFile2 capture = previous;
                 previous = info.Item1;
-                if (session != null)
+                if (capture != null)
                 {
                     this.Invoke((Action)delegate
                     {
@@ -129,8 +129,8 @@ public sealed class TranscriptForm : Form
                         // text box; Invoke already runs this on the UI thread.
                         lock (this.txtPacketTranscript)
                         {
-                            this.txtPacketTranscript.AppendText(session.GetFileInfo().ToString() + " " + session.GetTotalLength() + " - Packet received from " + session.GetTimeStart());
-                            this.txtPacketTranscript.AppendText(" and sent to " + session.GetTimeEnd() + " using port " + session.GetIndex() + Environment.NewLine);
+                            this.txtPacketTranscript.AppendText(capture.GetFileInfo().ToString() + " " + capture.GetTotalLength() + " - Packet received from " + capture.GetTimeStart());
+                            this.txtPacketTranscript.AppendText(" and sent to " + capture.GetTimeEnd() + " using port " + capture.GetIndex() + Environment.NewLine);
                         }
                     });
                 }
